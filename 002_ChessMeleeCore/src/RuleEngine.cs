@@ -253,7 +253,7 @@ namespace ChessMelee.Core
             // are tied to CurrentTeam only under AlternatingForced.
             if (!(action is ConcedeAction) &&
                 !(action is DisconnectForfeitAction) &&
-                state.Configuration.TurnPolicy == TurnPolicy.AlternatingForced &&
+                state.Configuration.TurnPolicy == TurnPolicy.Alternating &&
                 action.Actor != state.CurrentTeam)
             {
                 return RuleResult.Reject(RuleRejectionCode.WrongTurn, "Actor does not own the current turn.");
@@ -948,7 +948,7 @@ namespace ChessMelee.Core
         {
             // Under a non-forced policy the actor keeps the turn. TurnNumber still goes up on
             // every switch.
-            state.CurrentTeam = state.Configuration.TurnPolicy == TurnPolicy.AlternatingForced
+            state.CurrentTeam = state.Configuration.TurnPolicy == TurnPolicy.Alternating
                 ? TeamUtility.Opponent(state.CurrentTeam)
                 : action.Actor;
             state.TurnNumber++;
