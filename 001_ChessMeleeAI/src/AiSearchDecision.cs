@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using ChessMelee.Core;
 
 namespace ChessMelee.AI
@@ -51,6 +52,58 @@ namespace ChessMelee.AI
         public AiTranspositionBound Bound;
         public string BestActionKey;
         public int Generation;
+    }
+
+    /// <summary>
+    /// The chosen action with the root it was searched from and the search's statistics.
+    /// </summary>
+    public sealed class AiDecision
+    {
+        public GameAction Action;
+        public int Score;
+        public int CompletedDepth;
+        public AiDecisionSource DecisionSource;
+        public AiSearchStopReason StopReason;
+        public bool TimedOut;
+        public readonly List<GameAction> PrincipalVariation = new List<GameAction>();
+        public long RootRevision;
+        public ulong RootStateHash;
+        public ulong RootRandomState;
+        public int EvaluationProfileVersion;
+        public ulong EvaluationProfileFingerprint;
+        public string SearchProfileId;
+        public int VisitedNodes;
+        public long ElapsedMilliseconds;
+        public int NodesPerSecond;
+        public int AlphaBetaCutoffs;
+        public int HardDeadlineMilliseconds;
+        public long DeadlineOvershootMilliseconds;
+        public int TranspositionProbes;
+        public int TranspositionHits;
+        public int TranspositionStores;
+
+        public bool HasAction => Action != null;
+    }
+
+    /// <summary>
+    /// Depth, time and node budgets of one search. Budgets of 0 mean no limit; see
+    /// AiSearchContext for how the time budgets fall back.
+    /// </summary>
+    public sealed class AiSearchSettings
+    {
+        public string ProfileId;
+        public int MinDepth;
+        public int MaxDepth;
+        public int TimeBudgetMilliseconds;
+        public int SoftTimeBudgetMilliseconds;
+        public int HardTimeBudgetMilliseconds;
+        public int MaxVisitedNodes;
+        public int CandidateLimit;
+        public int RootCandidateLimit;
+        public int InnerCandidateLimit;
+        public int PlacementRadius;
+        public bool EnableTranspositionTable;
+        public int TranspositionTableCapacity;
     }
 
     public interface IAiSearchStrategy

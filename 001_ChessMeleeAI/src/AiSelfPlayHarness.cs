@@ -135,7 +135,7 @@ namespace ChessMelee.AI
                     .Append(game.BlackProfileId).Append(',')
                     .Append(game.WhiteProfileId).Append(',')
                     .Append(game.Outcome).Append(',')
-                    .Append(game.Outcome == MatchOutcome.Winner ? game.Winner.ToString() : string.Empty).Append(',')
+                    .Append(game.Outcome == MatchOutcome.Win ? game.Winner.ToString() : string.Empty).Append(',')
                     .Append(game.EndReason).Append(',')
                     .Append(game.AppliedActions).Append(',')
                     .Append(game.IllegalActions).Append(',')

@@ -334,7 +334,7 @@ batch.BaselineHardDeadlineStops += game.BlackHardDeadlineStops;
 }
 // Any outcome other than Decisive counts as a draw, including unfinished games that hit the action
 // limit or stopped on an illegal action.
-if (game.Outcome != MatchOutcome.Decisive)
+if (game.Outcome != MatchOutcome.Win)
 {
 batch.Draws++;
 return;

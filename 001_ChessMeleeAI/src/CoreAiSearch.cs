@@ -550,7 +550,7 @@ namespace ChessMelee.AI
 
             bool boardEmpty = IsBoardEmpty(state);
             int center = state.BoardSize / 2;
-            bool deathmatch = state.Phase == MatchPhase.Deathmatch;
+            bool deathmatch = false;
             Team opponent = TeamUtility.Opponent(actor);
             int candidateLimit = GetCandidateLimit(isRoot);
             bool immediateThreat = false;
@@ -641,7 +641,7 @@ namespace ChessMelee.AI
                 {
                     preventsImmediateLoss =
                         transition.State.Result.IsFinished &&
-                        transition.State.Result.Outcome == MatchOutcome.Victory &&
+                        transition.State.Result.Outcome == MatchOutcome.Win &&
                         transition.State.Result.Winner == actor;
 
                     if (!preventsImmediateLoss && transition.State.CurrentTeam == opponent)

@@ -349,27 +349,24 @@ namespace ChessMelee.AI
                 RuleEvent ruleEvent = transition.Events[i];
                 switch (ruleEvent.Kind)
                 {
-                    case RuleEventKind.MatchFinished:
-                        if (ruleEvent.MatchResult.Outcome == MatchOutcome.Victory)
+                    case RuleEventKind.MatchEnded:
+                        if (ruleEvent.MatchResult.Outcome == MatchOutcome.Win)
                         {
                             score += ruleEvent.MatchResult.Winner == actor ? WinScore : -WinScore;
                         }
                         break;
-                    case RuleEventKind.FourChainRevived:
+                    case RuleEventKind.PieceRevived:
                         score += 25000;
                         break;
-                    case RuleEventKind.PieceDestroyed:
+                    case RuleEventKind.PieceDied:
                         // Destruction counts for the actor when it caused it and against the actor
                         // otherwise.
                         score += ruleEvent.Actor == actor ? 3500 : -3500;
                         break;
-                    case RuleEventKind.SpecialUsed:
-                        score += 5000;
-                        break;
-                    case RuleEventKind.SpecialGained:
+                    case RuleEventKind.SpecialPieceGranted:
                         score += 9000;
                         break;
-                    case RuleEventKind.FourChainTriggered:
+                    case RuleEventKind.ComboTriggered:
                         if (ruleEvent.ComboLength == 3)
                         {
                             score += 4500;

@@ -365,7 +365,7 @@ public sealed class AIPlayer : MonoBehaviour
         // Index 0 is the action already executed; follow-up choices come from the rest of the
         // principal variation in order.
         int variationIndex = 1;
-        while (CoreGameSession.Instance.State.Phase == MatchPhase.AwaitingFourChain &&
+        while (CoreGameSession.Instance.State.Phase == MatchPhase.AwaitingFourChainChoice &&
                safety-- > 0)
         {
             Team actor = LegacyGameStateProjection.ToCoreTeam(myColor);
@@ -402,7 +402,7 @@ public sealed class AIPlayer : MonoBehaviour
         }
 
         // The loop can only end in this phase when the safety counter ran out.
-        if (CoreGameSession.Instance.State.Phase == MatchPhase.AwaitingFourChain)
+        if (CoreGameSession.Instance.State.Phase == MatchPhase.AwaitingFourChainChoice)
         {
             Debug.LogError("[CoreAI] Four-chain continuation exceeded its safety bound; refuse a partial turn.");
             completed(false);
@@ -468,7 +468,7 @@ public sealed class AIPlayer : MonoBehaviour
         // older presentation path advanced the phase first, skip its timeout
         // record rather than re-entering Core's final clock-expiry rule.
         if (CoreGameSession.Instance.IsInitialized &&
-            CoreGameSession.Instance.State.Phase == MatchPhase.Normal &&
+            CoreGameSession.Instance.State.Phase == MatchPhase.NormalTurn &&
             !CoreGameSession.Instance.State.Result.IsFinished)
         {
             var timeout = new Core.TurnTimeoutAction(

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Core.ChessCore;
 using ChessMelee.RuntimeRules;
 using UnityEngine;
 using UnityEngine.Events;

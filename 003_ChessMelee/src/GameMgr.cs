@@ -188,6 +188,9 @@ public class GameMgr
         // does not extend the time.
         if (!localTurnClock.IsForTurn(authoritativeTurn))
             BeginLocalTurnDeadline(authoritativeTurn);
+        // GamePanel's end-turn button writes timeLimit = 0: the running deadline is spent now.
+        else if (timeLimit == 0 && localTurnClock.RemainingSeconds > 0)
+            localTurnClock.Restore(authoritativeTurn, localTurnClock.Anchor, localTurnClock.Anchor);
 
         RefreshLocalTurnClockUi();
         // TryClaimTimeout reports each turn's expiry at most once, so the timeout action is not
@@ -1006,7 +1009,7 @@ public class GameMgr
         if (result == null || !result.IsFinished)
             return false;
 
-        if (result.Outcome == MatchOutcome.Victory)
+        if (result.Outcome == MatchOutcome.Win)
             winner = LegacyGameStateProjection.ToLegacyColor(result.Winner);
         if (result.Reason == MatchEndReason.BoardFull)
             reason = GameEndReason.BoardFull;
@@ -1123,7 +1126,7 @@ public class GameMgr
     public PieceColor GetWinner()
     {
         if (CoreGameSession.Instance.IsInitialized &&
-            CoreGameSession.Instance.State.Result.Outcome == MatchOutcome.Victory)
+            CoreGameSession.Instance.State.Result.Outcome == MatchOutcome.Win)
         {
             return LegacyGameStateProjection.ToLegacyColor(
                 CoreGameSession.Instance.State.Result.Winner);
@@ -1597,7 +1600,7 @@ public class GameMgr
 
         // During a pending four-chain revive, the placed piece must be exactly the Core's revive
         // candidate; any other definition is refused before an action is built.
-        if (state.Phase == MatchPhase.AwaitingFourChainRevive)
+        if (state.Phase == MatchPhase.AwaitingFourChainChoice)
         {
             PieceSource expectedSource;
             int expectedDefinitionId;
@@ -1622,8 +1625,8 @@ public class GameMgr
         else
         {
             PieceSource source = IsSpecialPieceId(piece.pieceData.id)
-                ? PieceSource.FromPlayerSpecialStock
-                : PieceSource.FromSharedBasicStock;
+                ? PieceSource.SpecialStock
+                : PieceSource.BasicSupply;
             action = new PlacePieceAction(
                 coreTeam,
                 piece.pieceData.id,
@@ -1705,7 +1708,7 @@ public class GameMgr
         for (int i = 0; i < transition.Events.Count; i++)
         {
             RuleEvent evt = transition.Events[i];
-            if (evt.Kind != RuleEventKind.PieceDestroyed)
+            if (evt.Kind != RuleEventKind.PieceDied)
                 continue;
 
             int row = evt.To.Row;
@@ -2533,7 +2536,7 @@ public class GameMgr
         for (int i = 0; i < transition.Events.Count; i++)
         {
             RuleEvent evt = transition.Events[i];
-            if (evt.Kind == RuleEventKind.PieceDestroyed)
+            if (evt.Kind == RuleEventKind.PieceDied)
                 PlayNetworkPieceDeath(evt.To.Row, evt.To.Column, evt.PieceDefinitionId,
                     LegacyGameStateProjection.ToLegacyColor(evt.PieceTeam));
         }
@@ -2555,7 +2558,7 @@ public class GameMgr
         {
             ShowGameOverDraw();
         }
-        else if (transition.State.Result.Outcome == MatchOutcome.Victory)
+        else if (transition.State.Result.Outcome == MatchOutcome.Win)
         {
             ShowGameOverPanel(LegacyGameStateProjection.ToLegacyColor(transition.State.Result.Winner));
         }
@@ -2605,7 +2608,7 @@ public class GameMgr
         for (int i = 0; i < transition.Events.Count; i++)
         {
             RuleEvent evt = transition.Events[i];
-            if (evt.Kind == RuleEventKind.ComboResolved)
+            if (evt.Kind == RuleEventKind.ComboTriggered)
             {
                 if (evt.ComboLength >= 5)
                 {
@@ -2667,17 +2670,16 @@ public class GameMgr
                     }
                 }
             }
-            else if (evt.Kind == RuleEventKind.PieceDestroyed ||
-                evt.Kind == RuleEventKind.ConditionalDrawDestruction)
+            else if (evt.Kind == RuleEventKind.PieceDied)
             {
                 // Destruction is projected by the death handlers, not here.
             }
-            else if (evt.Kind == RuleEventKind.MaterialMutationTargeted)
+            else if (evt.Kind == RuleEventKind.PieceAscended)
             {
                 SetPieceToSpirit(new Vector2Int(evt.To.Row, evt.To.Column));
                 scoreProjectionPending = true;
             }
-            else if (evt.Kind == RuleEventKind.FourChainPended)
+            else if (evt.Kind == RuleEventKind.FourChainChoiceRequired)
             {
                 results.Add(ComboResult.FourChainTrigger);
             }

@@ -489,7 +489,7 @@ public class GamePanel : BasePanel
         if (gameMgr.CurrentMode == GameMgr.GameMode.LocalHotseat ||
             gameMgr.CurrentMode == GameMgr.GameMode.Tutorial)
         {
-            string side = (gameMgr.pieceColor == PieceColor.Blue) ? "蓝方" : "红方";
+            string side = (gameMgr.pieceColor == PieceColor.Black) ? "蓝方" : "红方";
             textRound.text = $"{side}回合 · {round}";
         }
         else
@@ -568,6 +568,6 @@ public class GamePanel : BasePanel
             return;
         }
 
-        textTime.color = GameMgr.Instance.pieceColor == PieceColor.Blue ? blueTurnTimeColor : redTurnTimeColor;
+        textTime.color = GameMgr.Instance.pieceColor == PieceColor.Black ? blueTurnTimeColor : redTurnTimeColor;
     }
 }

@@ -3,24 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
-public enum GameSfxId
-{
-    UiClick,
-    PiecePlaceOrMove,
-    BoardReset,
-    SummonMagic,
-    SummonCard,
-    MenuOpen,
-    TutorialHint,
-    GameWin,
-    GameLose,
-    PopupSuccess,
-    Score,
-    ScoreFreeze,
-    RewardCombo,
-    PageOpen
-}
-
 public class Music : MonoBehaviour
 {
     private static Music instance;

@@ -355,7 +355,7 @@ public class NetWorkMgr : MonoBehaviourPunCallbacks
             // The policy judged that no cached Player is expected, so the normal spawn path runs.
             // The handle is cleared first so that EnsureLocalNetworkPlayer can start its own
             // seat-waiting coroutine.
-            if (decision == NetworkPlayerSpawnDecision.InstantiateWhenEligible)
+            if (decision == NetworkPlayerSpawnDecision.SpawnFreshPlayer)
             {
                 _localPlayerBootstrapRoutine = null;
                 EnsureLocalNetworkPlayer();
@@ -364,13 +364,13 @@ public class NetWorkMgr : MonoBehaviourPunCallbacks
 
             // More than one locally created Player means the cached session cannot be trusted. It
             // is reported as incompatible rather than picking one.
-            if (decision == NetworkPlayerSpawnDecision.DuplicateOwnedPlayers)
+            if (decision == NetworkPlayerSpawnDecision.RejectDuplicatePlayers)
             {
                 FailLocalPlayerRecovery($"检测到 {localCount} 个本地 Player，缓存会话已损坏", true);
                 yield break;
             }
 
-            if (decision == NetworkPlayerSpawnDecision.FailWithoutRecreate)
+            if (decision == NetworkPlayerSpawnDecision.RecoveryFailed)
             {
                 FailLocalPlayerRecovery($"未恢复缓存 Player，expectedView={expectedViewId}", false);
                 yield break;
@@ -450,7 +450,7 @@ public class NetWorkMgr : MonoBehaviourPunCallbacks
                 PhotonNetwork.LocalPlayer.UserId,
                 out Team localTeam))
         {
-            playerColor = localTeam == Team.Slot0 ? PieceColor.White : PieceColor.Black;
+            playerColor = localTeam == Team.White ? PieceColor.White : PieceColor.Black;
         }
         else if (PhotonMatchRoomPolicy.IsPlayingRoom(PhotonNetwork.CurrentRoom))
         {

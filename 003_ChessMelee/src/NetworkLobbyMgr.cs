@@ -486,13 +486,13 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
             string message;
             switch (resumeClassification)
             {
-                case NetworkRoomJoinClassification.ProtocolMismatch:
+                case NetworkRoomJoinClassification.IncompatibleProtocol:
                     message = "持久化房间使用旧协议，无法恢复";
                     break;
-                case NetworkRoomJoinClassification.FinishedRoom:
+                case NetworkRoomJoinClassification.FinishedMatch:
                     message = "持久化房间已经终局";
                     break;
-                case NetworkRoomJoinClassification.ExpectedResumeRoom:
+                case NetworkRoomJoinClassification.ResumeMatch:
                 {
                     // A second graceful suspend between ticket load and room entry can
                     // make the expected room two-API-suspended. Re-resume would create a
@@ -537,7 +537,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
             if (resumeCoordinator != null)
             {
                 resumeCoordinator.NotifyRecoveryTerminal(
-                    NetworkRecoveryState.FailedUnrecoverable,
+                    NetworkRecoveryState.ServerFailure,
                     message);
             }
             else
@@ -552,7 +552,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
         HandleJoinedRoomState();
     }
 
-    public override void OnPlayerEnteredRoom(Player newPlayer)
+    public override void OnPlayerEnteredRoom(Photon.Realtime.Player newPlayer)
     {
         base.OnPlayerEnteredRoom(newPlayer);
 
@@ -584,7 +584,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
         }
     }
 
-    public override void OnPlayerLeftRoom(Player otherPlayer)
+    public override void OnPlayerLeftRoom(Photon.Realtime.Player otherPlayer)
     {
         base.OnPlayerLeftRoom(otherPlayer);
 
@@ -607,7 +607,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
     /// A new master takes over work the old master may have left unfinished: the vote check, or
     /// rebroadcasting a rematch start already in the room.
     /// </summary>
-    public override void OnMasterClientSwitched(Player newMasterClient)
+    public override void OnMasterClientSwitched(Photon.Realtime.Player newMasterClient)
     {
         base.OnMasterClientSwitched(newMasterClient);
         if (!PhotonNetwork.IsMasterClient || !_isMatching || !PhotonNetwork.InRoom)
@@ -643,7 +643,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
         }
     }
 
-    public override void OnPlayerPropertiesUpdate(Player targetPlayer, ExitGames.Client.Photon.Hashtable changedProps)
+    public override void OnPlayerPropertiesUpdate(Photon.Realtime.Player targetPlayer, ExitGames.Client.Photon.Hashtable changedProps)
     {
         base.OnPlayerPropertiesUpdate(targetPlayer, changedProps);
         // Records the latest suspend signal with its time. The quit handshake uses it to tell a
@@ -1084,7 +1084,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
     /// <summary>
     /// A missing, non-int or negative value reads as 0 (no vote or load).
     /// </summary>
-    private static int GetPlayerRematchEpoch(Player player, string key)
+    private static int GetPlayerRematchEpoch(Photon.Realtime.Player player, string key)
     {
         return player != null &&
                player.CustomProperties != null &&
@@ -1104,7 +1104,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
 
         int totalPlayers = PhotonSessionPolicy.GetActivePlayerCount(PhotonNetwork.CurrentRoom);
         int readyPlayers = 0;
-        foreach (Player player in PhotonNetwork.PlayerList)
+        foreach (Photon.Realtime.Player player in PhotonNetwork.PlayerList)
         {
             if (RematchEpochPolicy.IsVoteForEpoch(
                     GetPlayerRematchEpoch(player, KRematchVoteEpoch),
@@ -1144,7 +1144,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
         }
 
         // Inactive players are skipped, so a disconnected seat cannot block the vote.
-        foreach (Player player in PhotonNetwork.PlayerList)
+        foreach (Photon.Realtime.Player player in PhotonNetwork.PlayerList)
         {
             // A disconnected seat is also Photon.IsInactive. It cannot cast a rematch
             // vote while waiting for its reconnect grace period; the app-level freeze
@@ -1183,7 +1183,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
 
         // Clear stale gameplay-entity ownership before clients leave the scene.
         // Each client will register a fresh PlayerController after reloading.
-        foreach (Player photonPlayer in PhotonNetwork.PlayerList)
+        foreach (Photon.Realtime.Player photonPlayer in PhotonNetwork.PlayerList)
         {
             if (photonPlayer != null)
                 PhotonNetwork.DestroyPlayerObjects(photonPlayer.ActorNumber);
@@ -1438,7 +1438,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
 
         int totalPlayers = PhotonSessionPolicy.GetActivePlayerCount(PhotonNetwork.CurrentRoom);
         int loadedPlayers = 0;
-        foreach (Player player in PhotonNetwork.PlayerList)
+        foreach (Photon.Realtime.Player player in PhotonNetwork.PlayerList)
         {
             if (RematchEpochPolicy.IsLoadedForEpoch(
                     GetPlayerRematchEpoch(player, KRematchLoadedEpoch),
@@ -1471,7 +1471,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
             return;
 
         // Inactive seats are skipped here too, so only connected players must report loaded.
-        foreach (Player player in PhotonNetwork.PlayerList)
+        foreach (Photon.Realtime.Player player in PhotonNetwork.PlayerList)
         {
             // Disconnect-pending seats still carry an old loaded epoch. They become
             // inactive only after leaving or timing out, and the timeout path forces
@@ -1629,7 +1629,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
 
     private bool IsExpectedResumeRoom(Room room)
     {
-        return ClassifyExpectedResumeRoom(room) == NetworkRoomJoinClassification.ExpectedResumeRoom;
+        return ClassifyExpectedResumeRoom(room) == NetworkRoomJoinClassification.ResumeMatch;
     }
 
     /// <summary>
@@ -1645,14 +1645,14 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
         bool hasFrozenSeats = PhotonMatchRoomPolicy.TryGetFrozenSeats(room, out FrozenSeatAssignment seats) &&
                              seats.IsValid;
         return NetworkRecoveryRoomPolicy.Classify(
-            isExpectedRoom: true,
+            resumeRequested: true,
             protocolMatches: PhotonMatchRoomPolicy.GetProtocolVersion(room) == 6,
-            isFinished: finished,
-            hasActiveState: active,
+            roomFinished: finished,
+            roomAllowsResume: active,
             expectedRoomName: _resumeRoomName,
             expectedMatchId: _resumeMatchId,
-            roomName: room != null ? room.Name : string.Empty,
-            roomMatchId: PhotonMatchRoomPolicy.GetMatchId(room),
+            actualRoomName: room != null ? room.Name : string.Empty,
+            actualMatchId: PhotonMatchRoomPolicy.GetMatchId(room),
             hasValidFrozenSeats: hasFrozenSeats);
     }
 
@@ -1953,7 +1953,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
         if (NetworkMatchCoordinator.Instance != null)
         {
             NetworkMatchCoordinator.Instance.NotifyRecoveryTerminal(
-                NetworkRecoveryState.TerminalAborted,
+                NetworkRecoveryState.ExplicitQuit,
                 "application_quit_requested");
         }
 
@@ -1967,7 +1967,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
             PhotonMatchRoomPolicy.IsPlayingRoom(PhotonNetwork.CurrentRoom));
         // Only the PreserveReturnSeat disposition keeps the seat. Any other outcome publishes "not
         // suspended" and clears the ticket.
-        bool preserveSeat = disposition == NetworkExitDisposition.PreserveReturnSeat;
+        bool preserveSeat = disposition == NetworkExitDisposition.PreserveSeat;
         bool retireBothSuspended = false;
         if (preserveSeat)
         {

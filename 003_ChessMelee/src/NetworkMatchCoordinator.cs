@@ -164,7 +164,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
     public bool IsRecoveringConnection => NetworkRecoveryStatePolicy.IsRecoveryInProgress(
         _recoveryState);
     public bool IsAwaitingRecoverySnapshot =>
-        _recoveryState == NetworkRecoveryState.NegotiatingAuthority;
+        _recoveryState == NetworkRecoveryState.AwaitingSnapshot;
     public bool HasAuthoritativeSnapshot => _hasAuthoritativeSnapshot;
     public NetworkRecoveryState DiagnosticRecoveryState => _recoveryState;
     public int DiagnosticSeatVersion => _seatVersion;
@@ -180,7 +180,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
     /// flight, an authoritative snapshot is held and no rematch barrier is up.
     /// </summary>
     public bool IsLocalInputFrozen =>
-        _recoveryState != NetworkRecoveryState.Stable ||
+        _recoveryState != NetworkRecoveryState.Ready ||
         _isApplyingSnapshot ||
         _isAwaitingAuthoritativeResult ||
         !_hasAuthoritativeSnapshot ||
@@ -230,7 +230,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         }
 
         TransitionRecoveryState(
-            NetworkRecoveryState.NegotiatingAuthority,
+            NetworkRecoveryState.AwaitingSnapshot,
             "cached_player_restored");
         // Only a Master with an initialized core counts as its own authority. Clients reset to
         // revision -1 so the next snapshot is accepted.
@@ -274,7 +274,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         FailRecoveryTerminal(
             incompatibleSession
                 ? NetworkRecoveryState.IncompatibleSession
-                : NetworkRecoveryState.RecoveryFailed,
+                : NetworkRecoveryState.ServerFailure,
             reason ?? "local_player_restore_failed");
     }
 
@@ -296,7 +296,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         }
 
         Instance = this;
-        DiagnosticLastTerminalRecoveryState = NetworkRecoveryState.Stable;
+        DiagnosticLastTerminalRecoveryState = NetworkRecoveryState.Ready;
         DontDestroyOnLoad(gameObject);
     }
 
@@ -367,7 +367,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
             if (_recoveryState != NetworkRecoveryState.RestoringPlayer)
             {
                 TransitionRecoveryState(
-                    NetworkRecoveryState.NegotiatingAuthority,
+                    NetworkRecoveryState.AwaitingSnapshot,
                     "non_master_core_initialized");
                 // During a rematch barrier no request is sent. The rematch flow provides the
                 // snapshot.
@@ -375,7 +375,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
                     StartSnapshotRequestRetry();
             }
         }
-        else if (_recoveryState == NetworkRecoveryState.NegotiatingAuthority)
+        else if (_recoveryState == NetworkRecoveryState.AwaitingSnapshot)
         {
             CompleteConnectionRecovery("master_core_initialized");
         }
@@ -404,13 +404,13 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         {
             // Resuming a persisted room steps through Disconnected and Reconnecting so the state
             // machine reaches RestoringPlayer only through legal transitions.
-            if (_recoveryState == NetworkRecoveryState.Stable)
+            if (_recoveryState == NetworkRecoveryState.Ready)
                 TransitionRecoveryState(
-                    NetworkRecoveryState.Disconnected,
+                    NetworkRecoveryState.NetworkLost,
                     "persisted_resume_detected");
-            if (_recoveryState == NetworkRecoveryState.Disconnected)
+            if (_recoveryState == NetworkRecoveryState.NetworkLost)
                 TransitionRecoveryState(
-                    NetworkRecoveryState.Reconnecting,
+                    NetworkRecoveryState.RejoiningRoom,
                     "persisted_room_already_joined");
             TransitionRecoveryState(
                 NetworkRecoveryState.RestoringPlayer,
@@ -434,7 +434,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
                 if (_recoveryState != NetworkRecoveryState.RestoringPlayer)
                 {
                     TransitionRecoveryState(
-                        NetworkRecoveryState.NegotiatingAuthority,
+                        NetworkRecoveryState.AwaitingSnapshot,
                         "non_master_enabled");
                     StartSnapshotRequestRetry();
                 }
@@ -519,25 +519,25 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
             NetworkLobbyMgr.Instance != null &&
             NetworkLobbyMgr.Instance.IsRestoringResumedRoom(
                 PhotonNetwork.CurrentRoom) ||
-            _recoveryState == NetworkRecoveryState.Reconnecting ||
-            _recoveryState == NetworkRecoveryState.Disconnected;
+            _recoveryState == NetworkRecoveryState.RejoiningRoom ||
+            _recoveryState == NetworkRecoveryState.NetworkLost;
         NetworkRoomJoinClassification membership =
             ClassifyJoinedRoom(resumeRequested);
-        if (membership == NetworkRoomJoinClassification.LegacyProtocol)
+        if (membership == NetworkRoomJoinClassification.IncompatibleProtocol)
         {
             FailRecoveryTerminal(
                 NetworkRecoveryState.IncompatibleSession,
                 "旧协议房间无法恢复");
             return;
         }
-        if (membership == NetworkRoomJoinClassification.Finished)
+        if (membership == NetworkRoomJoinClassification.FinishedMatch)
         {
             FailRecoveryTerminal(
                 NetworkRecoveryState.IncompatibleSession,
                 "目标房间已终局");
             return;
         }
-        if (membership == NetworkRoomJoinClassification.Mismatch)
+        if (membership == NetworkRoomJoinClassification.InvalidSession)
         {
             FailRecoveryTerminal(
                 NetworkRecoveryState.IncompatibleSession,
@@ -546,13 +546,13 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         }
         if (membership == NetworkRoomJoinClassification.ResumeMatch)
         {
-            if (_recoveryState == NetworkRecoveryState.Stable)
+            if (_recoveryState == NetworkRecoveryState.Ready)
                 TransitionRecoveryState(
-                    NetworkRecoveryState.Disconnected,
+                    NetworkRecoveryState.NetworkLost,
                     "resume_room_joined");
-            if (_recoveryState == NetworkRecoveryState.Disconnected)
+            if (_recoveryState == NetworkRecoveryState.NetworkLost)
                 TransitionRecoveryState(
-                    NetworkRecoveryState.Reconnecting,
+                    NetworkRecoveryState.RejoiningRoom,
                     "room_join_callback");
             TransitionRecoveryState(
                 NetworkRecoveryState.RestoringPlayer,
@@ -571,7 +571,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
             // 全新对战只信任再次完成验证握手后的快照。
             _lastAppliedRevision = -1L;
             TransitionRecoveryState(
-                NetworkRecoveryState.NegotiatingAuthority,
+                NetworkRecoveryState.AwaitingSnapshot,
                 "fresh_non_master_join");
             StartSnapshotRequestRetry();
         }
@@ -629,7 +629,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
             PublishDeadlineToRoom();
             CaptureInactivePlayerFromRoom();
             SendSnapshotToOthers("master_switched");
-            if (_recoveryState == NetworkRecoveryState.NegotiatingAuthority)
+            if (_recoveryState == NetworkRecoveryState.AwaitingSnapshot)
                 CompleteConnectionRecovery("became_master");
         }
         else if (!PhotonNetwork.IsMasterClient)
@@ -644,7 +644,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
             if (_recoveryState != NetworkRecoveryState.RestoringPlayer)
             {
                 TransitionRecoveryState(
-                    NetworkRecoveryState.NegotiatingAuthority,
+                    NetworkRecoveryState.AwaitingSnapshot,
                     "master_switched");
                 StartSnapshotRequestRetry();
             }
@@ -679,7 +679,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         if (cause == DisconnectCause.ApplicationQuit)
         {
             FailRecoveryTerminal(
-                NetworkRecoveryState.Cancelled,
+                NetworkRecoveryState.ExplicitQuit,
                 "application_quit");
             return;
         }
@@ -687,14 +687,14 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         GameMgr.Instance.canAct = false;
         _hasAuthoritativeSnapshot = false;
         TransitionRecoveryState(
-            NetworkRecoveryState.Disconnected,
+            NetworkRecoveryState.NetworkLost,
             $"transport_disconnected_{GetDisconnectCategory(cause)}");
         if (!IsRetryableDisconnectCause(cause))
         {
             NetworkRecoveryState terminal =
                 cause == DisconnectCause.DisconnectByClientLogic
-                    ? NetworkRecoveryState.Cancelled
-                    : NetworkRecoveryState.RecoveryFailed;
+                    ? NetworkRecoveryState.ExplicitQuit
+                    : NetworkRecoveryState.ServerFailure;
             FailRecoveryTerminal(
                 terminal,
                 $"不可重试的 Photon 断线：{GetDisconnectCategory(cause)}");
@@ -712,7 +712,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
     public override void OnConnectedToMaster()
     {
         base.OnConnectedToMaster();
-        if (_recoveryState != NetworkRecoveryState.Reconnecting ||
+        if (_recoveryState != NetworkRecoveryState.RejoiningRoom ||
             !_rejoinAfterMasterConnection)
             return;
         _rejoinAfterMasterConnection = false;
@@ -720,7 +720,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         {
             Debug.LogWarning("[Reconnect] RejoinRoom 未启动，等待下一次退避重试。");
             TransitionRecoveryState(
-                NetworkRecoveryState.Disconnected,
+                NetworkRecoveryState.NetworkLost,
                 "rejoin_not_started");
             ScheduleNextReconnectAttempt();
         }
@@ -729,13 +729,13 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
     public override void OnJoinRoomFailed(short returnCode, string message)
     {
         base.OnJoinRoomFailed(returnCode, message);
-        if (_recoveryState != NetworkRecoveryState.Reconnecting)
+        if (_recoveryState != NetworkRecoveryState.RejoiningRoom)
             return;
 
         Debug.LogWarning(
             $"[Reconnect] 重返房间失败 code={returnCode}, message={message}");
         TransitionRecoveryState(
-            NetworkRecoveryState.Disconnected,
+            NetworkRecoveryState.NetworkLost,
             $"join_room_failed_{returnCode}");
         ScheduleNextReconnectAttempt();
     }
@@ -883,7 +883,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
             state.SpecialSupplyRemaining[definitionId] = remaining - 1;
         }
         state.PendingFourChainChoices = 1;
-        state.Phase = ChessMelee.Core.MatchPhase.Normal;
+        state.Phase = ChessMelee.Core.MatchPhase.NormalTurn;
         // The revision is raised, and the changed state must pass the invariant validator before
         // it replaces the live state and is sent out.
         state.Revision++;
@@ -993,7 +993,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         _disconnectForfeitPending = false;
         _authorityEpoch = 1;
         _recoveryStateMachine.ResetForNewMatch();
-        DiagnosticLastTerminalRecoveryState = NetworkRecoveryState.Stable;
+        DiagnosticLastTerminalRecoveryState = NetworkRecoveryState.Ready;
         _reconnectAttempt = 0;
         CacheCurrentRoomIdentity();
         if (PhotonNetwork.IsMasterClient &&
@@ -2401,7 +2401,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         _actionCommitDeadline = -1f;
         _lastAppliedRevision = -1L;
         _hasAuthoritativeSnapshot = false;
-        TransitionRecoveryState(NetworkRecoveryState.NegotiatingAuthority, reason);
+        TransitionRecoveryState(NetworkRecoveryState.AwaitingSnapshot, reason);
         StartSnapshotRequestRetry();
     }
 
@@ -3009,13 +3009,13 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         _graceAutoTurnCompleted = evaluation.GraceTurnCompleted;
         _graceForfeitTurn = evaluation.ForfeitTurn;
         if (evaluation.Decision ==
-            ChessMelee.Core.DisconnectGraceDecision.GraceCompleted)
+            ChessMelee.Core.DisconnectGraceDecision.GraceTurnCompleted)
         {
             Debug.Log(
                 $"[Reconnect] 断线方自动回合完成；对手回合结束边界={_graceForfeitTurn}。");
         }
         else if (evaluation.Decision ==
-                 ChessMelee.Core.DisconnectGraceDecision.PendForfeit)
+                 ChessMelee.Core.DisconnectGraceDecision.Forfeit)
         {
             _disconnectForfeitPending = true;
         }
@@ -3050,7 +3050,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         {
             _disconnectForfeitPending = false;
             TransitionRecoveryState(
-                NetworkRecoveryState.InterruptedTerminal,
+                NetworkRecoveryState.GraceExpired,
                 "disconnect_grace_expired");
         }
     }
@@ -3086,7 +3086,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
     private NetworkRoomJoinClassification ClassifyJoinedRoom(bool resumeRequested)
     {
         if (!resumeRequested)
-            return NetworkRoomJoinClassification.Fresh;
+            return NetworkRoomJoinClassification.FreshJoin;
         string roomName = _cachedRoomName;
         string expectedMatchId = _expectedMatchId;
         if (NetworkLobbyMgr.Instance != null &&
@@ -3139,7 +3139,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
                 $"[NetworkRecovery] illegal_transition previous={previous} next={next} reason={reason ?? string.Empty}");
             if (NetworkRecoveryStatePolicy.IsTerminal(previous))
                 return;
-            next = NetworkRecoveryState.RecoveryFailed;
+            next = NetworkRecoveryState.ServerFailure;
             NetworkRecoveryState terminalPrevious;
             if (!_recoveryStateMachine.TryTransition(next, out terminalPrevious))
                 return;
@@ -3189,22 +3189,22 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
     {
         // Only one reconnect coroutine runs at a time. Each failed try uses the next backoff step
         // (1, 2, 4 then 8 seconds); after 4 tries recovery fails.
-        if ((_recoveryState != NetworkRecoveryState.Disconnected &&
-             _recoveryState != NetworkRecoveryState.Reconnecting) ||
+        if ((_recoveryState != NetworkRecoveryState.NetworkLost &&
+             _recoveryState != NetworkRecoveryState.RejoiningRoom) ||
             _reconnectRoutine != null)
             return;
 
         if (_reconnectAttempt >= ReconnectBackoffSeconds.Length)
         {
             FailRecoveryTerminal(
-                NetworkRecoveryState.RecoveryFailed,
+                NetworkRecoveryState.ServerFailure,
                 $"重连失败 {_reconnectAttempt}/{ReconnectBackoffSeconds.Length}，lastCause={_lastDisconnectCause}");
             return;
         }
 
-        if (_recoveryState == NetworkRecoveryState.Reconnecting)
+        if (_recoveryState == NetworkRecoveryState.RejoiningRoom)
             TransitionRecoveryState(
-                NetworkRecoveryState.Disconnected,
+                NetworkRecoveryState.NetworkLost,
                 "reconnect_backoff");
 
         _reconnectRoutine = StartCoroutine(ReconnectAfterDelay(_reconnectAttempt));
@@ -3215,7 +3215,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         float delay = ReconnectBackoffSeconds[attemptIndex];
         float end = Time.unscaledTime + delay;
         while (Time.unscaledTime < end &&
-               _recoveryState == NetworkRecoveryState.Disconnected)
+               _recoveryState == NetworkRecoveryState.NetworkLost)
         {
             float remaining = Mathf.Max(0f, end - Time.unscaledTime);
             SetRecoveryUi(true, $"重连中 {_reconnectAttempt + 1}/{ReconnectBackoffSeconds.Length}，{remaining:0.0}s 后重试");
@@ -3225,7 +3225,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         _reconnectRoutine = null;
         // The wait ends early if the state leaves Disconnected, and no try is spent if the room
         // was rejoined meanwhile.
-        if (_recoveryState != NetworkRecoveryState.Disconnected ||
+        if (_recoveryState != NetworkRecoveryState.NetworkLost ||
             PhotonNetwork.InRoom)
         {
             yield break;
@@ -3233,7 +3233,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
 
         _reconnectAttempt = attemptIndex + 1;
         TransitionRecoveryState(
-            NetworkRecoveryState.Reconnecting,
+            NetworkRecoveryState.RejoiningRoom,
             $"reconnect_attempt_{_reconnectAttempt}");
         SetRecoveryUi(true, $"正在重连 {_reconnectAttempt}/{ReconnectBackoffSeconds.Length}...");
 
@@ -3242,7 +3242,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
             if (!PhotonNetwork.RejoinRoom(_cachedRoomName))
             {
                 TransitionRecoveryState(
-                    NetworkRecoveryState.Disconnected,
+                    NetworkRecoveryState.NetworkLost,
                     "rejoin_room_queue_failed");
                 ScheduleNextReconnectAttempt();
             }
@@ -3259,7 +3259,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
                 {
                     _rejoinAfterMasterConnection = false;
                     TransitionRecoveryState(
-                        NetworkRecoveryState.Disconnected,
+                        NetworkRecoveryState.NetworkLost,
                         "connect_queue_failed");
                     ScheduleNextReconnectAttempt();
                 }
@@ -3286,7 +3286,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         _actionCommitDeadline = -1f;
         _bufferedRecoverySnapshot = null;
         _bufferedRecoverySnapshotRevision = -1L;
-        TransitionRecoveryState(NetworkRecoveryState.Stable, reason);
+        TransitionRecoveryState(NetworkRecoveryState.Ready, reason);
         if (NetworkLobbyMgr.Instance != null)
             NetworkLobbyMgr.Instance.CompleteResumeSession();
         if (!_isApplyingSnapshot)
@@ -3350,10 +3350,10 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         if (NetworkRecoveryStatePolicy.IsTerminal(_recoveryState))
             return;
         if (_recoveryState != NetworkRecoveryState.RestoringPlayer &&
-            _recoveryState != NetworkRecoveryState.NegotiatingAuthority)
+            _recoveryState != NetworkRecoveryState.AwaitingSnapshot)
         {
             TransitionRecoveryState(
-                NetworkRecoveryState.NegotiatingAuthority,
+                NetworkRecoveryState.AwaitingSnapshot,
                 "snapshot_retry_started");
         }
         if (_recoveryState == NetworkRecoveryState.RestoringPlayer)
@@ -3434,7 +3434,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
             _lastAppliedRevision <= revisionBeforeRequest)
         {
             FailRecoveryTerminal(
-                NetworkRecoveryState.RecoveryFailed,
+                NetworkRecoveryState.ServerFailure,
                 $"连续 {MaxSnapshotRequestAttempts} 次未收到 Master 权威快照");
         }
     }
@@ -3445,7 +3445,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         // Passing a non-terminal state here still ends in RecoveryFailed, so this method always
         // leaves recovery terminal.
         if (!NetworkRecoveryStatePolicy.IsTerminal(terminalState))
-            terminalState = NetworkRecoveryState.RecoveryFailed;
+            terminalState = NetworkRecoveryState.ServerFailure;
         TransitionRecoveryState(terminalState, reason);
         _rejoinAfterMasterConnection = false;
         _isAwaitingAuthoritativeResult = false;
@@ -3457,7 +3457,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         Debug.LogError($"[Reconnect] {reason}");
         // Cancelled is used for deliberate quits and client-side disconnects, and it does not
         // return to the menu.
-        if (terminalState != NetworkRecoveryState.Cancelled &&
+        if (terminalState != NetworkRecoveryState.ExplicitQuit &&
             NetworkLobbyMgr.Instance != null)
         {
             NetworkLobbyMgr.Instance.AbortBrokenRecoveryAndReturnToMenu(reason);
@@ -3731,7 +3731,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         // During authority negotiation the snapshot is applied at once, and local death animations
         // are cancelled instead of waited on.
         bool recoveryAuthorityPresentationPreempt =
-            _recoveryState == NetworkRecoveryState.NegotiatingAuthority;
+            _recoveryState == NetworkRecoveryState.AwaitingSnapshot;
 
         if (PieceDeathEffectController.HasActiveAnimations &&
             !recoveryAuthorityPresentationPreempt)
@@ -3821,7 +3821,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
             {
                 GameMgr.Instance.ShowGameOverDraw();
             }
-            else if (restoredCore.Result.Outcome == ChessMelee.Core.MatchOutcome.Winner)
+            else if (restoredCore.Result.Outcome == ChessMelee.Core.MatchOutcome.Win)
             {
                 GameMgr.Instance.ShowGameOverPanel(
                     ChessMelee.RuntimeRules.LegacyGameStateProjection.ToLegacyColor(
@@ -3846,7 +3846,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
             _expectedMatchId = restoredCore.MatchId;
             CaptureFrozenSeats();
             ReconcileAllPlayerInteractionState(restoredCore);
-            if (_recoveryState == NetworkRecoveryState.NegotiatingAuthority)
+            if (_recoveryState == NetworkRecoveryState.AwaitingSnapshot)
                 CompleteConnectionRecovery("snapshot_applied");
             else
                 RefreshLocalInputAvailability();
@@ -3865,9 +3865,9 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
             // it only drops input.
             if (PhotonNetwork.InRoom && !PhotonNetwork.IsMasterClient)
             {
-                if (_recoveryState != NetworkRecoveryState.NegotiatingAuthority)
+                if (_recoveryState != NetworkRecoveryState.AwaitingSnapshot)
                     TransitionRecoveryState(
-                        NetworkRecoveryState.NegotiatingAuthority,
+                        NetworkRecoveryState.AwaitingSnapshot,
                         "snapshot_apply_rejected");
                 StartSnapshotRequestRetry();
             }

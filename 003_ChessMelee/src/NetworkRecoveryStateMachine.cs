@@ -17,6 +17,6 @@ public sealed class NetworkRecoveryStateMachine
 
     public void ResetForNewMatch()
     {
-        State = NetworkRecoveryState.Idle;
+        State = NetworkRecoveryState.Ready;
     }
 }

@@ -106,7 +106,7 @@ public class OverPanel : BasePanel
             return;
 
         hasPlayedResultSfx = true;
-        Music.Play(winnerColor.Value == localColor.Value ? GameSfxId.LocalWin : GameSfxId.LocalLose, 1f);
+        Music.Play(winnerColor.Value == localColor.Value ? GameSfxId.GameWin : GameSfxId.GameLose, 1f);
     }
 
     private PieceColor? ParseWinnerColor(string winner)

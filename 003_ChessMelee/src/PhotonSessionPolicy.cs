@@ -112,7 +112,7 @@ internal static class PhotonSessionPolicy
 
     public static bool IsViewCreatedByLocalPlayer(PhotonView view)
     {
-        Player localPlayer = PhotonNetwork.LocalPlayer;
+        Photon.Realtime.Player localPlayer = PhotonNetwork.LocalPlayer;
         return view != null &&
                localPlayer != null &&
                localPlayer.ActorNumber > 0 &&
@@ -122,7 +122,7 @@ internal static class PhotonSessionPolicy
     public static bool TryGetLocalNetworkPlayerViewId(out int viewId)
     {
         viewId = 0;
-        Player localPlayer = PhotonNetwork.LocalPlayer;
+        Photon.Realtime.Player localPlayer = PhotonNetwork.LocalPlayer;
         if (localPlayer == null || localPlayer.CustomProperties == null)
             return false;
 
@@ -181,7 +181,7 @@ internal static class PhotonSessionPolicy
     /// <summary>
     /// A missing key or a non-bool value reads as not suspended.
     /// </summary>
-    public static bool IsApplicationSuspended(Player player)
+    public static bool IsApplicationSuspended(Photon.Realtime.Player player)
     {
         return player?.CustomProperties != null &&
                player.CustomProperties.TryGetValue(ApplicationSuspendedKey, out object value) &&
@@ -224,7 +224,7 @@ internal static class PhotonSessionPolicy
         opponentActor = localActorNumber == seats.BlackActor
             ? seats.WhiteActor
             : localActorNumber == seats.WhiteActor ? seats.BlackActor : -1;
-        if (opponentActor <= 0 || !room.Players.TryGetValue(opponentActor, out Player opponent))
+        if (opponentActor <= 0 || !room.Players.TryGetValue(opponentActor, out Photon.Realtime.Player opponent))
             return false;
 
         opponentInactive = opponent.IsInactive;
@@ -237,8 +237,8 @@ internal static class PhotonSessionPolicy
         bool hasMembership = PhotonMatchRoomPolicy.TryGetFrozenSeats(
             room,
             out FrozenSeatAssignment seats);
-        Player black = null;
-        Player white = null;
+        Photon.Realtime.Player black = null;
+        Photon.Realtime.Player white = null;
         bool hasBlack = hasMembership &&
                         room.Players != null &&
                         room.Players.TryGetValue(seats.BlackActor, out black);

@@ -103,7 +103,7 @@ public class PieceBasket : MonoBehaviour
             return;
         }
 
-        Sprite sprite = color == PieceColor.blue ? blueSprite : redSprite;
+        Sprite sprite = color == PieceColor.Black ? blueSprite : redSprite;
         if (sprite == null)
         {
             Debug.LogError($"PieceBasket: missing sprite for {color}.");

@@ -284,7 +284,7 @@ public class Player : MonoBehaviour
         PushState(stateIdle);
 
         if (!state.Result.IsFinished
-            && state.Phase == MatchPhase.ResolvingCombos
+            && state.Phase == MatchPhase.AwaitingFourChainChoice
             && LegacyGameStateProjection.ToCoreTeam(actingColor) == state.CurrentTeam)
         {
             PushState(stateFourChain);
@@ -373,7 +373,7 @@ public class Player : MonoBehaviour
             return;
         }
 
-        Music.Play(useMagicSummonSound ? GameSfxId.MagicSummon : GameSfxId.TakePiece, 1f);
+        Music.Play(useMagicSummonSound ? GameSfxId.SummonMagic : GameSfxId.SummonCard, 1f);
         chessObj = GameMgr.Instance.GeneratePieceGameObject(piece);
         if (chessObj == null)
         {

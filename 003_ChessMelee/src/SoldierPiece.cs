@@ -14,7 +14,7 @@ public class SoldierPiece : BasePiece
         int board = FactionMapping.ToBoardValue(pieceColor);
         // Blue advances towards higher rows and red towards lower rows, so the same offsets serve
         // both colours.
-        int forward = pieceColor == PieceColor.blue ? 1 : -1;
+        int forward = pieceColor == PieceColor.Black ? 1 : -1;
 
         // Forward and both sideways steps are offered; there is no backward step.
         TryAddEmptyCell(row + forward, col, vectors);
@@ -28,7 +28,7 @@ public class SoldierPiece : BasePiece
     {
         List<Vector2Int> result = new List<Vector2Int>();
         int board = FactionMapping.ToBoardValue(pieceColor);
-        int forward = pieceColor == PieceColor.blue ? 1 : -1;
+        int forward = pieceColor == PieceColor.Black ? 1 : -1;
 
         TryAddEnemyDiagonal(row + forward, col + 1, board, result);
         TryAddEnemyDiagonal(row + forward, col - 1, board, result);

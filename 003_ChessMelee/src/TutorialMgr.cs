@@ -219,7 +219,7 @@ public class TutorialMgr : MonoBehaviour
             if (autoPieceDefinitionId <= 0 && CoreGameSession.Instance.IsInitialized)
             {
                 autoPieceDefinitionId = CoreGameSession.Instance.State.Configuration
-                    .GetBasicPieceDefinitionId(Team.Defender);
+                    .GetBasicPieceDefinitionId(Team.White);
             }
 
             PieceData enemyPieceData = DataMgr.Instance.GetPieceDataById(autoPieceDefinitionId);
@@ -241,7 +241,7 @@ public class TutorialMgr : MonoBehaviour
 
             // A rejected placement destroys the spawned object so no stray piece stays on the
             // board. The early exits leave enemyActionRunning set and the step index unchanged.
-            if (!GameMgr.Instance.PlacePiece(step.targetGridPos.x, step.targetGridPos.y, PieceColor.White, pieceObj, hadEarned: true))
+            if (!GameMgr.Instance.PlacePiece(step.targetGridPos.x, step.targetGridPos.y, PieceColor.White, pieceObj))
             {
                 Destroy(pieceObj);
                 Debug.LogError($"[Tutorial] 敌方自动落子被规则核心拒绝：{step.targetGridPos}");
@@ -252,7 +252,7 @@ public class TutorialMgr : MonoBehaviour
                 step.targetGridPos.x,
                 step.targetGridPos.y,
                 pieceObj.GetComponent<BasePiece>(),
-                isMoving: false);
+                isActiveMove: false);
 
             bool fourChainTriggered = false;
             foreach (GameMgr.ComboResult result in results)
@@ -299,7 +299,7 @@ public class TutorialMgr : MonoBehaviour
                     step.targetGridPos.x,
                     step.targetGridPos.y,
                     pieceObj.GetComponent<BasePiece>(),
-                    isMoving: true);
+                    isActiveMove: true);
 
                 bool fourChainTriggered = false;
                 foreach (GameMgr.ComboResult result in results)
@@ -481,13 +481,13 @@ public class TutorialMgr : MonoBehaviour
                 return TutorialEventType.PlacePiece;
             case RuleEventKind.PieceMoved:
                 return TutorialEventType.ConfirmMove;
-            case RuleEventKind.PieceCaptured:
+            case RuleEventKind.PieceDied:
                 return TutorialEventType.CapturePiece;
             case RuleEventKind.PieceRevived:
                 return TutorialEventType.RevivePiece;
             case RuleEventKind.MatchEnded:
                 return TutorialEventType.MatchEnded;
-            case RuleEventKind.ComboResolved:
+            case RuleEventKind.ComboTriggered:
                 // Combo lengths 2, 3 and 4 map exactly and 5 or more share ComboFive; any other
                 // length maps to None and is ignored.
                 if (ruleEvent.ComboLength == 2)

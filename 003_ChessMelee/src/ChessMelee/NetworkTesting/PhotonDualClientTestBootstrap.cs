@@ -647,7 +647,7 @@ namespace ChessMelee.NetworkTesting
             if (NetworkMatchCoordinator.Instance != null)
             {
                 NetworkMatchCoordinator.Instance.NotifyRecoveryTerminal(
-                    NetworkRecoveryState.ResultReady,
+                    NetworkRecoveryState.ExplicitQuit,
                     "dual_client_explicit_leave");
             }
 
@@ -928,7 +928,7 @@ namespace ChessMelee.NetworkTesting
         /// </summary>
         private static string GetRecoveryState(NetworkMatchCoordinator coordinator)
         {
-            if (coordinator != null && coordinator.DiagnosticRecoveryState != NetworkRecoveryState.Normal)
+            if (coordinator != null && coordinator.DiagnosticRecoveryState != NetworkRecoveryState.Ready)
             {
                 return coordinator.DiagnosticRecoveryState.ToString();
             }

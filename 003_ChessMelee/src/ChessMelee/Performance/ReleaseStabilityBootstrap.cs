@@ -199,7 +199,7 @@ namespace ChessMelee.Performance
 
                 if (now >= nextMarkerExercise)
                 {
-                    player.PerformancePopulateMarkers(12, 2, 0, falseMarkers: false);
+                    player.PerformancePopulateMarkers(12, 2, 0, enhanceFourChainMarkers: false);
                     // Markers stay up for one rendered frame before clearing, so their drawing
                     // cost lands in the measured frames.
                     yield return null;

@@ -116,7 +116,7 @@ namespace ChessMelee.RuntimeRules
         {
             if (State == null)
             {
-                return RuleResult.Reject(RuleRejectionCode.InvalidState, "Core game session is not initialized.");
+                return RuleResult.Reject(RuleRejectionCode.NullState, "Core game session is not initialized.");
             }
 
             return _engine.Validate(State, action);
@@ -149,7 +149,7 @@ namespace ChessMelee.RuntimeRules
                 return new RuleTransition
                 {
                     State = null,
-                    Result = RuleResult.Reject(RuleRejectionCode.InvalidState, "Core game session is not initialized.")
+                    Result = RuleResult.Reject(RuleRejectionCode.NullState, "Core game session is not initialized.")
                 };
             }
 
@@ -201,7 +201,7 @@ namespace ChessMelee.RuntimeRules
                 return new RuleTransition
                 {
                     State = null,
-                    Result = RuleResult.Reject(RuleRejectionCode.InvalidState, "Core game session is not initialized.")
+                    Result = RuleResult.Reject(RuleRejectionCode.NullState, "Core game session is not initialized.")
                 };
             }
 

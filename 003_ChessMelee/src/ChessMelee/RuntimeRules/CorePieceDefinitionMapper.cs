@@ -74,14 +74,14 @@ namespace ChessMelee.RuntimeRules
         {
             switch (scriptName)
             {
-                case "LinePiece": return PieceMovementKind.Line;
+                case "LinePiece": return PieceMovementKind.OrthogonalLine;
                 case "AllDirectionLinePiece": return PieceMovementKind.AllDirectionLine;
                 case "HorsePiece": return PieceMovementKind.Horse;
-                case "CannoPiece": return PieceMovementKind.Canno;
+                case "CannoPiece": return PieceMovementKind.Cannon;
                 case "SoldierPiece": return PieceMovementKind.Soldier;
                 case "MinisterPiece": return PieceMovementKind.Minister;
-                case "KnightPiece": return PieceMovementKind.Knight;
-                default: return PieceMovementKind.Basic;
+                case "KnightPiece": return PieceMovementKind.Guard;
+                default: return PieceMovementKind.BasicOrthogonal;
             }
         }
     }
