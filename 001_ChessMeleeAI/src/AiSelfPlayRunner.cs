@@ -332,7 +332,7 @@ batch.BaselineCompletedDepthTotal += game.BlackCompletedDepthTotal;
 batch.BaselineZeroDepthDecisions += game.BlackZeroDepthDecisions;
 batch.BaselineHardDeadlineStops += game.BlackHardDeadlineStops;
 }
-// Any outcome other than Decisive counts as a draw, including unfinished games that hit the action
+// Any outcome other than Win counts as a draw, including unfinished games that hit the action
 // limit or stopped on an illegal action.
 if (game.Outcome != MatchOutcome.Win)
 {
