@@ -705,7 +705,7 @@ public class GameMgr
         {
             // Tutorial rooms disable the spirit-lead ending and use strict alternation.
             configuration.EnableUncatchableSpiritLead = false;
-            configuration.TurnPolicy = TurnPolicy.StrictAlternation;
+            configuration.TurnPolicy = TurnPolicy.Alternating;
         }
 
         if (tutorialConfig != null)

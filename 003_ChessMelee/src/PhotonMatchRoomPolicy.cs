@@ -114,7 +114,8 @@ public static class PhotonMatchRoomPolicy
     public static void MarkPlaying(Room room)
     {
         Photon.Realtime.Player master = PhotonNetwork.MasterClient;
-        if (room == null || room.Players == null || master == null)
+        if (room == null || room.Players == null || master == null ||
+            !string.Equals(GetState(room), WaitingState, StringComparison.Ordinal))
             return;
 
         Photon.Realtime.Player black = null;
@@ -154,7 +155,7 @@ public static class PhotonMatchRoomPolicy
     /// <summary>Only a playing room becomes finished, so a late call cannot undo a rematch.</summary>
     public static void MarkFinished(Room room)
     {
-        if (room == null)
+        if (!IsPlayingRoom(room))
             return;
 
         room.SetCustomProperties(

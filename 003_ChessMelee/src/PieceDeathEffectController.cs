@@ -76,8 +76,8 @@ public sealed class PieceDeathEffectController : MonoBehaviour
         Vector3 targetPosition = startPosition;
         Vector3 targetScale = startScale;
         // Only the local side has a graveyard icon on screen; the opponent's pieces fade in place.
-        GamePanel panel = UIMgr.Instance.GetPanel<GamePanel>();
-        bool flies = isSpecial && panel != null &&
+        GamePanel panel = isSpecial ? UIMgr.Instance.GetPanel<GamePanel>() : null;
+        bool flies = panel != null &&
             panel.TryGetLocalGraveyardTarget(piece.pieceColor, spriteRenderer, out targetPosition, out targetScale);
         float startAlpha = spriteRenderer != null ? spriteRenderer.color.a : 1f;
 

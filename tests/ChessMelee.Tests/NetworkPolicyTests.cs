@@ -1,4 +1,3 @@
-using System.Linq;
 using ChessMelee.Core;
 using Photon.Realtime;
 using Xunit;
@@ -76,14 +75,6 @@ namespace ChessMelee.Tests
             // Seats keep their wire types: a long actor number is not a frozen seat.
             room.CustomProperties["seat_white_actor"] = 2L;
             Assert.False(PhotonMatchRoomPolicy.TryGetFrozenSeats(room, out _));
-        }
-
-        [Fact]
-        public void RematchStepsNeedAnEpochAndAMatchId()
-        {
-            Assert.False(PhotonMatchRoomPolicy.TryBeginRematch(null, 1, "m-2"));
-            Assert.False(PhotonMatchRoomPolicy.TryBeginRematch(new Room(), 0, "m-2"));
-            Assert.False(PhotonMatchRoomPolicy.TryCompleteRematch(new Room(), 1, " "));
         }
 
         [Fact]

@@ -27,7 +27,7 @@ namespace ChessMelee.RuntimeRules
             // Ordinary governed movement does not grant one-shot enemy-spirit
             // or lead-kill privileges.
             configuration.EnableUncatchableSpiritLead = false;
-            configuration.TurnPolicy = TurnPolicy.AlternateEachSuccessfulMove;
+            configuration.TurnPolicy = TurnPolicy.Alternating;
             var builder = new GameStateBuilder(configuration, matchId);
 
             // When this is not set, the builder's default basic counts apply.
