@@ -24,62 +24,15 @@ namespace ChessMelee.Tests
             Directory.Delete(root, true);
         }
 
-        private sealed class Run
+        private PlayerRun Play(params string[] commands)
         {
-            internal int ExitCode;
-            internal string Output;
-            internal string Log;
-            internal List<string> Screens = new List<string>();
-        }
-
-        private static string PlayerDll()
-        {
-            string dir = AppContext.BaseDirectory;
-            string config = dir.Contains(Path.DirectorySeparatorChar + "Release" + Path.DirectorySeparatorChar) ? "Release" : "Debug";
-            DirectoryInfo repo = new DirectoryInfo(dir);
-            while (!File.Exists(Path.Combine(repo.FullName, "ChessMelee.sln"))) repo = repo.Parent;
-            return Path.Combine(repo.FullName, "stubs", "UnityPlayer", "bin", config, "net10.0", "UnityPlayer.dll");
-        }
-
-        private Run Play(params string[] commands)
-        {
-            ProcessStartInfo info = new ProcessStartInfo("dotnet")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-                WorkingDirectory = root,
-            };
-            info.ArgumentList.Add(PlayerDll());
-            info.Environment["CHESSMELEE_PERSISTENT_DATA"] = persistent;
-            using (Process p = Process.Start(info))
-            {
-                Task<string> output = p.StandardOutput.ReadToEndAsync();
-                Task<string> log = p.StandardError.ReadToEndAsync();
-                p.StandardInput.Write(string.Join("\n", commands) + "\n");
-                p.StandardInput.Close();
-                if (!p.WaitForExit(60000))
-                {
-                    p.Kill(true);
-                    Assert.Fail("the game did not quit; log:\n" + log.Result);
-                }
-                Run run = new Run { ExitCode = p.ExitCode, Output = output.Result, Log = log.Result };
-                foreach (string part in run.Output.Split("end of screen"))
-                {
-                    int at = part.IndexOf("screen (", StringComparison.Ordinal);
-                    if (at >= 0) run.Screens.Add(part.Substring(at));
-                }
-                Assert.DoesNotContain("[Error]", run.Log);
-                Assert.DoesNotContain("[Exception]", run.Log);
-                return run;
-            }
+            return PlayerHarness.Play(persistent, null, null, commands);
         }
 
         [Fact]
         public void StartsIntoBeginPanelAndEndButtonQuits()
         {
-            Run run = Play("wait 5", "screen", "click endButton");
+            PlayerRun run = Play("wait 5", "screen", "click endButton");
 
             Assert.Equal(0, run.ExitCode);
             Assert.Single(run.Screens);
@@ -92,7 +45,7 @@ namespace ChessMelee.Tests
         [Fact]
         public void MenusLeadToLocalModeSelectAndTutorialListAndBack()
         {
-            Run run = Play(
+            PlayerRun run = Play(
                 "wait 3", "click startButton", "wait 15", "screen",
                 "click btnChoose", "wait 15", "screen",
                 "click btnLevel1", "wait 10", "screen",
@@ -124,7 +77,7 @@ namespace ChessMelee.Tests
         [Fact]
         public void SettingsTakeEffectAndSavedMusicDataLoadsOnRestart()
         {
-            Run first = Play(
+            PlayerRun first = Play(
                 "wait 3", "click setButton", "wait 10",
                 "click toggleMusic", "slider sliderMusic 0.2", "click toggleSound", "slider sliderSound 0.8", "screen",
                 "click buttonSaveAndClose", "wait 15", "screen", "click endButton");
@@ -143,7 +96,7 @@ namespace ChessMelee.Tests
             }
 
             // After a restart the saved values play at once and fill SetPanel, opened from ChoosePanel and LevelPanel.
-            Run second = Play(
+            PlayerRun second = Play(
                 "wait 3", "screen", "click startButton", "wait 15", "click btnSet", "wait 10", "click toggleMusic", "screen",
                 "click buttonSaveAndClose", "wait 15", "click btnChoose", "wait 15", "click btnSet", "wait 10", "screen",
                 "click buttonSaveAndClose", "wait 15", "quit");

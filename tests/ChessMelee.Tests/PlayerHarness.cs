@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace ChessMelee.Tests
+{
+    // What a run of the game printed: its exit code, standard output (the `screen` reports) and log.
+    internal sealed class PlayerRun
+    {
+        internal int ExitCode;
+        internal string Output;
+        internal string Log;
+        internal List<string> Screens = new List<string>();
+    }
+
+    // Starts the built stubs/UnityPlayer as a user starts it, with its own persistentDataPath.
+    internal static class PlayerHarness
+    {
+        internal static string RepoRoot()
+        {
+            DirectoryInfo repo = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(repo.FullName, "ChessMelee.sln"))) repo = repo.Parent;
+            return repo.FullName;
+        }
+
+        internal static string Dll(string project)
+        {
+            string dir = AppContext.BaseDirectory;
+            string config = dir.Contains(Path.DirectorySeparatorChar + "Release" + Path.DirectorySeparatorChar) ? "Release" : "Debug";
+            return Path.Combine(RepoRoot(), "stubs", project, "bin", config, "net10.0", project + ".dll");
+        }
+
+        // Starts the player; the caller writes commands to StandardInput and ends with Finish.
+        internal static Process Start(string persistent, IDictionary<string, string> environment, params string[] gameArguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+                WorkingDirectory = persistent,
+            };
+            info.ArgumentList.Add(Dll("UnityPlayer"));
+            foreach (string argument in gameArguments) info.ArgumentList.Add(argument);
+            info.Environment["CHESSMELEE_PERSISTENT_DATA"] = persistent;
+            if (environment != null)
+                foreach (KeyValuePair<string, string> pair in environment) info.Environment[pair.Key] = pair.Value;
+            return Process.Start(info);
+        }
+
+        // Waits for the game to quit and collects what it printed; a game that logged an error fails
+        // unless allowErrors.
+        internal static PlayerRun Finish(Process p, Task<string> output, Task<string> log, int timeoutMilliseconds = 60000, bool allowErrors = false)
+        {
+            if (!p.WaitForExit(timeoutMilliseconds))
+            {
+                p.Kill(true);
+                p.WaitForExit();
+                Assert.Fail("the game did not quit; log:\n" + log.Result);
+            }
+            PlayerRun run = new PlayerRun { ExitCode = p.ExitCode, Output = output.Result, Log = log.Result };
+            foreach (string part in run.Output.Split("end of screen"))
+            {
+                int at = part.IndexOf("screen (", StringComparison.Ordinal);
+                if (at >= 0) run.Screens.Add(part.Substring(at));
+            }
+            if (!allowErrors)
+            {
+                Assert.DoesNotContain("[Error]", run.Log);
+                Assert.DoesNotContain("[Exception]", run.Log);
+            }
+            return run;
+        }
+
+        // Runs the game with all the commands piped in at once, until it quits.
+        internal static PlayerRun Play(string persistent, string[] gameArguments, IDictionary<string, string> environment, params string[] commands)
+        {
+            using (Process p = Start(persistent, environment, gameArguments ?? new string[0]))
+            {
+                Task<string> output = p.StandardOutput.ReadToEndAsync();
+                Task<string> log = p.StandardError.ReadToEndAsync();
+                p.StandardInput.Write(string.Join("\n", commands) + "\n");
+                p.StandardInput.Close();
+                return Finish(p, output, log);
+            }
+        }
+    }
+}
