@@ -2872,6 +2872,10 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         }
 
         EnsureDeadlineForCurrentTurn();
+        // GamePanel's end-turn button writes timeLimit = 0 over a shown time: the Master spends
+        // its running deadline.
+        if (PhotonNetwork.IsMasterClient && GameMgr.Instance.timeLimit == 0 && _lastRenderedTime > 0)
+            _turnClock.Restore(_turnClock.TurnNumber, _turnClock.Anchor, _turnClock.Anchor);
         int remaining = GetAuthoritativeRemainingSeconds();
         if (remaining != _lastRenderedTime || GameMgr.Instance.timeLimit != remaining)
         {

@@ -107,7 +107,7 @@ public static class PhotonMatchRoomPolicy
     }
 
     /// <summary>
-    /// Master only. Freezes the master as Black and the other active actor as White, with their
+    /// Master only. Freezes the master as White and the other active actor as Black, with their
     /// UserIds, and keeps seats for the playing TTLs. The write is conditional on the room still
     /// waiting, so the seats are frozen once and a second call changes nothing.
     /// </summary>
@@ -125,9 +125,9 @@ public static class PhotonMatchRoomPolicy
             if (player == null || player.IsInactive)
                 continue;
             if (player.ActorNumber == master.ActorNumber)
-                black = player;
-            else if (white == null || player.ActorNumber < white.ActorNumber)
                 white = player;
+            else if (black == null || player.ActorNumber < black.ActorNumber)
+                black = player;
         }
         if (black == null || white == null)
             return;

@@ -620,6 +620,7 @@ public class TutorialMgr : MonoBehaviour
 
         // 关闭旧的自动显示面板标记
         Main.AutoShowBeginPanel = false;
+        UIMgr.Instance.HideUI<GamePanel>(true);
 
         // 异步加载场景
         AsyncOperation async = SceneManager.LoadSceneAsync("BeginScene");

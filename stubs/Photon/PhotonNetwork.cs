@@ -277,7 +277,7 @@ namespace Photon.Pun
             GameObject go = Spawn(prefabName, position, rotation, viewId, _localPlayer.ActorNumber, data);
             if (go == null)
                 return null;
-            float[] q = QuaternionParts(rotation);
+            float[] q = { rotation.x, rotation.y, rotation.z, rotation.w };
             object[] transform = { position.x, position.y, position.z, q[0], q[1], q[2], q[3] };
             _conn.Send(new object[] { Msg.Instantiate, prefabName, transform, viewId, group, data });
             return go;
@@ -600,7 +600,7 @@ namespace Photon.Pun
                         break;
                     var t = (object[])m[3];
                     Spawn((string)m[2], new Vector3((float)t[0], (float)t[1], (float)t[2]),
-                        MakeQuaternion((float)t[3], (float)t[4], (float)t[5], (float)t[6]), viewId, creator, (object[])m[6]);
+                        new Quaternion((float)t[3], (float)t[4], (float)t[5], (float)t[6]), viewId, creator, (object[])m[6]);
                     break;
                 }
                 case Msg.PlayerObjectsDestroyed:
@@ -727,32 +727,6 @@ namespace Photon.Pun
             EnsureHandler();
             _queuePaused = true;
             SceneManager.LoadScene(levelName);
-        }
-
-        // The engine stand-in keeps Quaternion's components internal; they are reached by name.
-        static readonly string[] QuaternionFields = { "x", "y", "z", "w" };
-
-        static float[] QuaternionParts(Quaternion rotation)
-        {
-            var parts = new float[4];
-            for (int i = 0; i < 4; i++)
-                parts[i] = (float)QuaternionField(i).GetValue(rotation);
-            return parts;
-        }
-
-        static Quaternion MakeQuaternion(float x, float y, float z, float w)
-        {
-            object boxed = Quaternion.identity;
-            float[] parts = { x, y, z, w };
-            for (int i = 0; i < 4; i++)
-                QuaternionField(i).SetValue(boxed, parts[i]);
-            return (Quaternion)boxed;
-        }
-
-        static System.Reflection.FieldInfo QuaternionField(int index)
-        {
-            return typeof(Quaternion).GetField(QuaternionFields[index],
-                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
         }
 
         static int NextViewId()
