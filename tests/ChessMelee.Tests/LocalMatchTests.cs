@@ -1,13 +1,8 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace ChessMelee.Tests
@@ -25,69 +20,16 @@ namespace ChessMelee.Tests
             Directory.Delete(persistent, true);
         }
 
-        // One running game: commands are written as the test goes and each `screen` is read back.
-        private sealed class Game
+        // One running match against the AI, begun from the menus at the given level.
+        private sealed class Game : PlayerSession
         {
-            private readonly Process process;
-            private readonly BlockingCollection<string> lines = new BlockingCollection<string>();
-            private readonly StringBuilder output = new StringBuilder();
-            private readonly TaskCompletionSource<string> outputDone = new TaskCompletionSource<string>();
-            private readonly Task<string> log;
             internal readonly float Grid;
 
-            internal Game(string persistent, int level, int size)
+            internal Game(string persistent, int level, int size) : base(persistent)
             {
                 Grid = 7.7f / (size - 1);
-                process = PlayerHarness.Start(persistent, null);
-                log = process.StandardError.ReadToEndAsync();
-                Thread reader = new Thread(() =>
-                {
-                    string line;
-                    while ((line = process.StandardOutput.ReadLine()) != null)
-                    {
-                        lock (output) output.Append(line).Append('\n');
-                        lines.Add(line);
-                    }
-                    lines.CompleteAdding();
-                    lock (output) outputDone.SetResult(output.ToString());
-                });
-                reader.IsBackground = true;
-                reader.Start();
                 Send("wait 3", "click startButton", "wait 15", "click btnChoose", "wait 15", "click btnLevel" + level, "wait 10",
                     "click aiButton", "wait 30");
-            }
-
-            internal void Send(params string[] commands)
-            {
-                foreach (string command in commands) process.StandardInput.WriteLine(command);
-                process.StandardInput.Flush();
-            }
-
-            internal string Screen()
-            {
-                Send("screen");
-                StringBuilder screen = new StringBuilder();
-                string line;
-                while (lines.TryTake(out line, 60000))
-                {
-                    if (line.StartsWith("screen (", StringComparison.Ordinal)) screen.Clear();
-                    screen.Append(line).Append('\n');
-                    if (line == "end of screen") return screen.ToString();
-                }
-                throw new Exception("no screen came back");
-            }
-
-            // Lets frames run until the screen shows what the test waits for.
-            internal string WaitFor(Func<string, bool> condition, int seconds = 60)
-            {
-                Stopwatch clock = Stopwatch.StartNew();
-                while (true)
-                {
-                    string screen = Screen();
-                    if (condition(screen)) return screen;
-                    Assert.True(clock.Elapsed.TotalSeconds < seconds, "waited in vain; last screen:\n" + screen);
-                    Send("wait 10");
-                }
             }
 
             // Waits for the side to move to answer: the round on GamePanel moves on.
@@ -130,13 +72,6 @@ namespace ChessMelee.Tests
                         board[(row, column)] = m.Groups[1].Value;
                 }
                 return board;
-            }
-
-            internal PlayerRun Quit()
-            {
-                Send("quit");
-                process.StandardInput.Close();
-                return PlayerHarness.Finish(process, outputDone.Task, log);
             }
         }
 
@@ -246,7 +181,7 @@ namespace ChessMelee.Tests
             Dictionary<(int, int), string> board = match.Board(revived);
             for (int column = 1; column <= 5; column++) Assert.Equal("blueSpirit", board[(7, column)]);
             Assert.Contains("text textBlueScore \"5\"", revived);
-            match.WaitFor(s => s.Contains("text Toast Title \"5连·飞升\""), 10);
+            match.WaitFor(s => s.Contains("text Toast Title \"5连·飞升\""), 10000);
             Assert.Equal(0, match.Quit().ExitCode);
         }
 
@@ -256,11 +191,11 @@ namespace ChessMelee.Tests
             Game match = new Game(persistent, 1, 9);
             string start = match.WaitFor(s => s.Contains("panel GamePanel(Clone)"));
             Assert.InRange(Seconds(start), 28, 30);
-            match.WaitFor(s => Seconds(s) < Seconds(start), 20);
+            match.WaitFor(s => Seconds(s) < Seconds(start), 20000);
 
             // buttonEnd spends the clock: Core's timeout places a blue piece, then the AI answers.
             match.Send("click buttonEnd", "wait 5");
-            string ended = match.WaitFor(s => Round(s) != Round(start), 10);
+            string ended = match.WaitFor(s => Round(s) != Round(start), 10000);
             Assert.Equal(1, Count(match.Board(ended), "blueBasic"));
             string answered = match.WaitForNextRound(ended);
             Assert.Equal(1, Count(match.Board(answered), "redBasic"));

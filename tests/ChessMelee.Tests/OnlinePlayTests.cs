@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -37,58 +36,6 @@ namespace ChessMelee.Tests
             try { Directory.Delete(root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
 
-        // A typed-command player: its screens on standard output, its log on standard error.
-        private sealed class Online
-        {
-            internal Process Process;
-            internal readonly StringBuilder Output = new StringBuilder();
-            internal readonly StringBuilder LogText = new StringBuilder();
-
-            internal string Log { get { lock (LogText) return LogText.ToString(); } }
-
-            internal void Send(params string[] commands)
-            {
-                Process.StandardInput.Write(string.Join("\n", commands) + "\n");
-                Process.StandardInput.Flush();
-            }
-
-            // Asks for the screen until one satisfies the check (the check is on the whole screen report).
-            internal string Screen(Func<string, bool> check, int timeout = Wait)
-            {
-                Stopwatch clock = Stopwatch.StartNew();
-                string last = string.Empty;
-                while (clock.ElapsedMilliseconds < timeout)
-                {
-                    int before = Count();
-                    Send("screen");
-                    while (Count() == before && clock.ElapsedMilliseconds < timeout && !Process.HasExited) Thread.Sleep(20);
-                    lock (Output)
-                    {
-                        string text = Output.ToString();
-                        int end = text.LastIndexOf("end of screen", StringComparison.Ordinal);
-                        int start = end < 0 ? -1 : text.LastIndexOf("screen (", end, StringComparison.Ordinal);
-                        if (start >= 0) last = text.Substring(start, end - start);
-                    }
-                    if (check(last)) return last;
-                    Thread.Sleep(150);
-                }
-                Assert.Fail("screen never matched; last screen:\n" + last + "\nlog:\n" + Log);
-                return null;
-            }
-
-            internal void WaitLog(string text, int timeout = Wait)
-            {
-                Stopwatch clock = Stopwatch.StartNew();
-                while (!Log.Contains(text) && clock.ElapsedMilliseconds < timeout) Thread.Sleep(50);
-                Assert.True(Log.Contains(text), "log never showed '" + text + "':\n" + Log);
-            }
-
-            private int Count()
-            {
-                lock (Output) return Regex.Matches(Output.ToString(), "end of screen").Count;
-            }
-        }
-
         private void StartRelay()
         {
             ProcessStartInfo info = new ProcessStartInfo("dotnet")
@@ -108,35 +55,29 @@ namespace ChessMelee.Tests
             relay.StandardOutput.ReadToEndAsync();
         }
 
-        private Process Launch(string name, string userId, StringBuilder output, StringBuilder log, params string[] extra)
+        private PlayerSession Launch(string name, string userId, params string[] extra)
         {
             string persistent = Directory.CreateDirectory(Path.Combine(root, name)).FullName;
             List<string> arguments = new List<string> { "-photonPort", port.ToString(), "-photonUserId", userId };
             arguments.AddRange(extra);
-            Process p = PlayerHarness.Start(persistent, null, arguments.ToArray());
-            processes.Add(p);
-            p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.Append(e.Data).Append('\n'); };
-            p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Append(e.Data).Append('\n'); };
-            p.BeginOutputReadLine();
-            p.BeginErrorReadLine();
-            return p;
-        }
-
-        private Online StartPlayer(string name)
-        {
-            Online player = new Online();
-            player.Process = Launch(name, "user-" + name, player.Output, player.LogText);
+            PlayerSession player = new PlayerSession(persistent, arguments.ToArray());
+            processes.Add(player.Process);
             return player;
         }
 
-        private static void EnterMatchmaking(Online player)
+        private PlayerSession StartPlayer(string name)
+        {
+            return Launch(name, "user-" + name);
+        }
+
+        private static void EnterMatchmaking(PlayerSession player)
         {
             player.Send("wait 3", "click startButton", "wait 10", "click buttonConect", "wait 10", "click btnLevel1");
         }
 
         // The menus' way into an Easy match: the first player waits in the pool and becomes Master (White),
         // the second joins as guest (Black, first to move).
-        private void StartMatch(out Online master, out Online guest)
+        private void StartMatch(out PlayerSession master, out PlayerSession guest)
         {
             StartRelay();
             master = StartPlayer("a");
@@ -144,8 +85,8 @@ namespace ChessMelee.Tests
             EnterMatchmaking(master);
             master.WaitLog("WaitingOpponent");
             EnterMatchmaking(guest);
-            master.Screen(s => s.Contains("scene GameScene") && s.Contains("[redPieceGetImg]"));
-            guest.Screen(s => s.Contains("scene GameScene") && s.Contains("[bluePieceGetImg]"));
+            master.WaitFor(s => s.Contains("scene GameScene") && s.Contains("[redPieceGetImg]"), Wait);
+            guest.WaitFor(s => s.Contains("scene GameScene") && s.Contains("[bluePieceGetImg]"), Wait);
             guest.WaitLog("reason=snapshot_applied");
         }
 
@@ -169,23 +110,23 @@ namespace ChessMelee.Tests
         public void MenusMeetInTheDifficultyPoolRoomWithFrozenSeatsAndBackCancels()
         {
             StartRelay();
-            Online a = StartPlayer("a");
-            Online b = StartPlayer("b");
+            PlayerSession a = StartPlayer("a");
+            PlayerSession b = StartPlayer("b");
 
             EnterMatchmaking(a);
-            a.Screen(s => s.Contains("panel PPPanel(Clone)") && s.Contains("button buttonBack"));
+            a.WaitFor(s => s.Contains("panel PPPanel(Clone)") && s.Contains("button buttonBack"), Wait);
             a.WaitLog("WaitingOpponent");
             a.Send("click buttonBack");
-            string cancelled = a.Screen(s => !s.Contains("PPPanel") && s.Contains("panel LevelPanel(Clone)"));
+            string cancelled = a.WaitFor(s => !s.Contains("PPPanel") && s.Contains("panel LevelPanel(Clone)"), Wait);
             Assert.Contains("button btnLevel1", cancelled);
             a.WaitLog("Cancelled");
 
             // Matchmaking again from the same LevelPanel; the cancelled room is gone, so b meets a in a's new room.
             a.Send("click btnLevel1");
-            a.Screen(s => s.Contains("panel PPPanel(Clone)"));
+            a.WaitFor(s => s.Contains("panel PPPanel(Clone)"), Wait);
             EnterMatchmaking(b);
-            a.Screen(s => s.Contains("scene GameScene") && s.Contains("panel GamePanel(Clone)") && !s.Contains("PPPanel"));
-            b.Screen(s => s.Contains("scene GameScene") && s.Contains("panel GamePanel(Clone)") && !s.Contains("LevelPanel"));
+            a.WaitFor(s => s.Contains("scene GameScene") && s.Contains("panel GamePanel(Clone)") && !s.Contains("PPPanel"), Wait);
+            b.WaitFor(s => s.Contains("scene GameScene") && s.Contains("panel GamePanel(Clone)") && !s.Contains("LevelPanel"), Wait);
             b.WaitLog("reason=snapshot_applied");
 
             string roomA = RoomOf(a.Log.Substring(a.Log.LastIndexOf("Joined Room:", StringComparison.Ordinal)));
@@ -203,29 +144,29 @@ namespace ChessMelee.Tests
         [Fact]
         public void NetworkMatchSyncsBothBoardsTheMasterClockEndsATurnAndConcedeEndsItForBoth()
         {
-            StartMatch(out Online master, out Online guest);
+            StartMatch(out PlayerSession master, out PlayerSession guest);
 
             // The guest (Black) places; its intent is committed by the Master and shown on both.
             guest.Send("tap 4.5 0", "wait 10", "tap -2.5 0");
-            master.Screen(s => s.Contains("[blueBasic] at (-2.5, 0)") && s.Contains("text textRound \"回合二\""));
+            master.WaitFor(s => s.Contains("[blueBasic] at (-2.5, 0)") && s.Contains("text textRound \"回合二\""), Wait);
             // Not its turn: the guest's taps change nothing.
             guest.Send("tap 4.5 0", "wait 10", "tap -2.5 0.96", "wait 10");
             master.Send("tap 4.5 0", "wait 10", "tap -1.5375 0");
-            string g = guest.Screen(s => s.Contains("[redBasic] at (-1.54, 0)") && s.Contains("回合三"));
+            string g = guest.WaitFor(s => s.Contains("[redBasic] at (-1.54, 0)") && s.Contains("回合三"), Wait);
             Assert.DoesNotContain("at (-2.5, 0.96)", g);
 
             guest.Send("tap 4.5 0", "wait 10", "tap -2.5 0.9625");
-            master.Screen(s => s.Contains("[blueBasic] at (-2.5, 0.96)") && s.Contains("回合四"));
+            master.WaitFor(s => s.Contains("[blueBasic] at (-2.5, 0.96)") && s.Contains("回合四"), Wait);
             // The Master's end-turn spends its turn clock: the timeout commits a turn (with the automatic placement).
             master.Send("click buttonEnd");
-            string m = master.Screen(s => s.Contains("text textRound \"回合五\""));
-            g = guest.Screen(s => s.Contains("text textRound \"回合五\""));
+            string m = master.WaitFor(s => s.Contains("text textRound \"回合五\""), Wait);
+            g = guest.WaitFor(s => s.Contains("text textRound \"回合五\""), Wait);
             Assert.Equal(4, Board(m).Split('\n').Length);
             Assert.Equal(Board(m), Board(g));
 
             guest.Send("click buttonConced");
-            m = master.Screen(s => s.Contains("panel OverPanel(Clone)"));
-            g = guest.Screen(s => s.Contains("panel OverPanel(Clone)"));
+            m = master.WaitFor(s => s.Contains("panel OverPanel(Clone)"), Wait);
+            g = guest.WaitFor(s => s.Contains("panel OverPanel(Clone)"), Wait);
             Assert.Contains("text textWinner \"红方胜利！\"", m);
             Assert.Contains("text textWinner \"红方胜利！\"", g);
             Assert.Contains("button buttonReStart", g);
@@ -235,45 +176,44 @@ namespace ChessMelee.Tests
         [Fact]
         public void RematchFromOverPanelStartsANewMatchInTheSameRoom()
         {
-            StartMatch(out Online master, out Online guest);
+            StartMatch(out PlayerSession master, out PlayerSession guest);
             guest.Send("tap 4.5 0", "wait 10", "tap -2.5 0");
-            master.Screen(s => s.Contains("[blueBasic] at (-2.5, 0)"));
+            master.WaitFor(s => s.Contains("[blueBasic] at (-2.5, 0)"), Wait);
             master.Send("click buttonConced");
-            master.Screen(s => s.Contains("panel OverPanel(Clone)"));
-            guest.Screen(s => s.Contains("panel OverPanel(Clone)"));
+            master.WaitFor(s => s.Contains("panel OverPanel(Clone)"), Wait);
+            guest.WaitFor(s => s.Contains("panel OverPanel(Clone)"), Wait);
 
             master.Send("click buttonReStart");
-            master.Screen(s => s.Contains("panel PPPanel(Clone)") && s.Contains("等待玩家确认 (1/2)"));
+            master.WaitFor(s => s.Contains("panel PPPanel(Clone)") && s.Contains("等待玩家确认 (1/2)"), Wait);
             guest.Send("click buttonReStart");
             master.WaitLog("[Rematch] 新对局已开放 epoch=1");
             guest.WaitLog("[Rematch] 新对局已开放 epoch=1");
-            string g = guest.Screen(s => s.Contains("text textRound \"回合一\"") && !s.Contains("OverPanel") && !s.Contains("PPPanel"));
+            string g = guest.WaitFor(s => s.Contains("text textRound \"回合一\"") && !s.Contains("OverPanel") && !s.Contains("PPPanel"), Wait);
             Assert.Equal(string.Empty, Board(g));
 
             // Same room, and the new match plays.
             Assert.Single(new HashSet<string>(Regex.Matches(master.Log + guest.Log, @"Joined Room: (\S+),").Select(x => x.Groups[1].Value)));
             guest.Send("tap 4.5 0", "wait 10", "tap -1.5375 0");
-            master.Screen(s => s.Contains("[blueBasic] at (-1.54, 0)") && s.Contains("回合二"));
+            master.WaitFor(s => s.Contains("[blueBasic] at (-1.54, 0)") && s.Contains("回合二"), Wait);
             Assert.DoesNotContain("[Exception]", master.Log + guest.Log);
         }
 
         [Fact]
         public void QuitPlayerResumesByTicketAndALeaverForfeitsAfterOneGraceTurn()
         {
-            StartMatch(out Online master, out Online guest);
+            StartMatch(out PlayerSession master, out PlayerSession guest);
             guest.Send("tap 4.5 0", "wait 10", "tap -2.5 0");
-            master.Screen(s => s.Contains("[blueBasic] at (-2.5, 0)"));
+            master.WaitFor(s => s.Contains("[blueBasic] at (-2.5, 0)"), Wait);
 
             // The guest quits mid-match; its seat is kept and the Master shows the opponent away.
             guest.Send("quit");
             Assert.True(guest.Process.WaitForExit(Wait));
-            master.Screen(s => s.Contains("对手连接中断"));
+            master.WaitFor(s => s.Contains("对手连接中断"), Wait);
 
             // Started again with the same data folder and user id, the menus' matchmaking resumes the match.
-            Online again = new Online();
-            again.Process = Launch("b", "user-b", again.Output, again.LogText);
+            PlayerSession again = Launch("b", "user-b");
             EnterMatchmaking(again);
-            string resumed = again.Screen(s => s.Contains("scene GameScene") && s.Contains("[blueBasic] at (-2.5, 0)") && s.Contains("回合二"));
+            string resumed = again.WaitFor(s => s.Contains("scene GameScene") && s.Contains("[blueBasic] at (-2.5, 0)") && s.Contains("回合二"), Wait);
             Assert.Contains("[bluePieceGetImg]", resumed);
             again.WaitLog("[Reconnect] 已重返原房间并完成权威快照校验。");
             Assert.Matches(@"state=Ready room=\S+ match=\S+ actor=2 userId=user-b master=1 \S+ seatVersion=1 revision=1 .*reason=snapshot_applied", again.Log);
@@ -283,12 +223,12 @@ namespace ChessMelee.Tests
             // comes round again it forfeits.
             again.Send("quit");
             Assert.True(again.Process.WaitForExit(Wait));
-            master.Screen(s => s.Contains("对手连接中断"));
+            master.WaitFor(s => s.Contains("对手连接中断"), Wait);
             master.Send("click buttonEnd");
             master.WaitLog("断线方自动回合完成", 45000);
-            master.Screen(s => s.Contains("text textRound \"回合四\"") && !s.Contains("text textTime \"0s\""));
+            master.WaitFor(s => s.Contains("text textRound \"回合四\"") && !s.Contains("text textTime \"0s\""), Wait);
             master.Send("click buttonEnd");
-            string over = master.Screen(s => s.Contains("panel OverPanel(Clone)"));
+            string over = master.WaitFor(s => s.Contains("panel OverPanel(Clone)"), Wait);
             Assert.Contains("text textWinner \"红方胜利！\"", over);
             Assert.Contains("reason=disconnect_grace_expired", master.Log);
             Assert.DoesNotContain("[Exception]", master.Log + again.Log);
@@ -300,11 +240,11 @@ namespace ChessMelee.Tests
         {
             internal string Role;
             internal string Output;
-            internal Process Process;
-            internal readonly StringBuilder LogText = new StringBuilder();
+            internal PlayerSession Player;
             private int sequence;
 
-            internal string Log { get { lock (LogText) return LogText.ToString(); } }
+            internal Process Process => Player.Process;
+            internal string Log => Player.Log;
 
             internal JsonElement State()
             {
@@ -342,7 +282,7 @@ namespace ChessMelee.Tests
                     catch (JsonException) { }
                     Thread.Sleep(30);
                 }
-                lock (LogText) Assert.Fail(Role + ": no result for " + name + "\n" + LogText);
+                Assert.Fail(Role + ": no result for " + name + "\n" + Log);
                 return default(JsonElement);
             }
         }
@@ -350,7 +290,7 @@ namespace ChessMelee.Tests
         private Harness StartHarness(string role, string room, string scenario)
         {
             Harness h = new Harness { Role = role, Output = Path.Combine(root, "out-" + room + "-" + role) };
-            h.Process = Launch(room + "-" + role, "user-" + room + "-" + role, new StringBuilder(), h.LogText,
+            h.Player = Launch(room + "-" + role, "user-" + room + "-" + role,
                 "-chessMeleePhotonTest", "-chessMeleePhotonRole", role, "-chessMeleePhotonRoom", room,
                 "-chessMeleePhotonScenario", scenario, "-chessMeleePhotonOutput", h.Output, "-chessMeleePhotonTimeout", "90");
             return h;
@@ -408,7 +348,7 @@ namespace ChessMelee.Tests
             Assert.Equal(0, h.Process.ExitCode);
             JsonElement final = JsonDocument.Parse(File.ReadAllText(Path.Combine(h.Output, "final.json"))).RootElement;
             Assert.Equal("PASS", final.GetProperty("status").GetString());
-            lock (h.LogText) Assert.DoesNotContain("[Exception]", h.LogText.ToString());
+            Assert.DoesNotContain("[Exception]", h.Log);
         }
 
         [Fact]
@@ -417,7 +357,7 @@ namespace ChessMelee.Tests
             StartRelay();
             // Without an exact room the harness cannot meet its partner and exits 2 at once.
             Harness lone = new Harness { Role = "A", Output = Path.Combine(root, "out-lone") };
-            lone.Process = Launch("lone", "user-lone", new StringBuilder(), lone.LogText,
+            lone.Player = Launch("lone", "user-lone",
                 "-chessMeleePhotonTest", "-chessMeleePhotonRole", "A", "-chessMeleePhotonOutput", lone.Output);
             Assert.True(lone.Process.WaitForExit(Wait));
             Assert.Equal(2, lone.Process.ExitCode);
@@ -436,15 +376,12 @@ namespace ChessMelee.Tests
             Harness master = a.State().GetProperty("isMasterClient").GetBoolean() ? a : b;
             Harness late = master == a ? b : a;
             Assert.Equal("PASS", late.Command("set_incoming_lag", 2500).GetProperty("status").GetString());
-            master.Process.StandardInput.WriteLine("click buttonConced");
-            master.Process.StandardInput.Flush();
+            master.Player.Send("click buttonConced");
             Stopwatch conceded = Stopwatch.StartNew();
             while (master.State().GetProperty("outcome").GetString() == "Ongoing" && conceded.ElapsedMilliseconds < Wait) Thread.Sleep(50);
             late.Command("submit_legal");
-            Stopwatch refused = Stopwatch.StartNew();
-            while (!late.Log.Contains("reason=state_hash_mismatch") && refused.ElapsedMilliseconds < Wait) Thread.Sleep(50);
+            late.Player.WaitLog("reason=state_hash_mismatch", Wait);
             Assert.Contains("[CoreNetwork] Master 拒绝操作", late.Log);
-            Assert.Contains("reason=state_hash_mismatch", late.Log);
             late.Command("clear_network_simulation");
             end = Agree(a, b);
             Assert.Equal(7, end.GetProperty("stateVersion").GetInt64());

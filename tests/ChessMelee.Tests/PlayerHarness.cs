@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -87,6 +89,98 @@ namespace ChessMelee.Tests
                 p.StandardInput.Close();
                 return Finish(p, output, log);
             }
+        }
+    }
+
+    // A game run interactively: commands are written as the test goes, each `screen` is read back, and the
+    // log can be watched while the game runs.
+    internal class PlayerSession
+    {
+        internal readonly Process Process;
+        private readonly StringBuilder output = new StringBuilder();
+        private readonly StringBuilder log = new StringBuilder();
+        private int screens;
+
+        internal PlayerSession(string persistent, params string[] gameArguments)
+        {
+            Process = PlayerHarness.Start(persistent, null, gameArguments);
+            Process.OutputDataReceived += (s, e) =>
+            {
+                if (e.Data == null) return;
+                lock (output)
+                {
+                    output.Append(e.Data).Append('\n');
+                    if (e.Data == "end of screen") screens++;
+                }
+            };
+            Process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Append(e.Data).Append('\n'); };
+            Process.BeginOutputReadLine();
+            Process.BeginErrorReadLine();
+        }
+
+        internal string Log { get { lock (log) return log.ToString(); } }
+
+        internal void Send(params string[] commands)
+        {
+            Process.StandardInput.Write(string.Join("\n", commands) + "\n");
+            Process.StandardInput.Flush();
+        }
+
+        // Asks for the screen and returns the report once it is printed.
+        internal string Screen(int timeoutMilliseconds = 60000)
+        {
+            int before;
+            lock (output) before = screens;
+            Send("screen");
+            Stopwatch clock = Stopwatch.StartNew();
+            while (true)
+            {
+                lock (output)
+                {
+                    if (screens > before)
+                    {
+                        string text = output.ToString();
+                        int end = text.LastIndexOf("end of screen", StringComparison.Ordinal);
+                        int start = text.LastIndexOf("screen (", end, StringComparison.Ordinal);
+                        return text.Substring(start, end - start);
+                    }
+                }
+                Assert.True(clock.ElapsedMilliseconds < timeoutMilliseconds && !Process.HasExited, "no screen came back; log:\n" + Log);
+                Thread.Sleep(20);
+            }
+        }
+
+        // Lets frames run until the screen shows what the test waits for.
+        internal string WaitFor(Func<string, bool> condition, int timeoutMilliseconds = 60000)
+        {
+            Stopwatch clock = Stopwatch.StartNew();
+            while (true)
+            {
+                string screen = Screen(timeoutMilliseconds);
+                if (condition(screen)) return screen;
+                Assert.True(clock.ElapsedMilliseconds < timeoutMilliseconds, "waited in vain; last screen:\n" + screen + "\nlog:\n" + Log);
+                Send("wait 10");
+            }
+        }
+
+        internal void WaitLog(string text, int timeoutMilliseconds = 30000)
+        {
+            Stopwatch clock = Stopwatch.StartNew();
+            while (!Log.Contains(text) && clock.ElapsedMilliseconds < timeoutMilliseconds) Thread.Sleep(50);
+            Assert.True(Log.Contains(text), "log never showed '" + text + "':\n" + Log);
+        }
+
+        // Quits the game and collects what it printed, as PlayerHarness.Finish does.
+        internal PlayerRun Quit()
+        {
+            Send("quit");
+            Process.StandardInput.Close();
+            Task<string> ended = Task.Run(() =>
+            {
+                Process.WaitForExit();
+                lock (output) return output.ToString();
+            });
+            return PlayerHarness.Finish(Process, ended, ended.ContinueWith(t => Log));
         }
     }
 }
