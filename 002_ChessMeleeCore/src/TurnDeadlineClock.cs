@@ -72,9 +72,10 @@ namespace ChessMelee.Core
                 if (!IsInitialized) return 0;
                 double remaining = Deadline - EffectiveNow;
                 if (remaining <= 0.0) return 0;
-                // Clamping avoids an overflowing cast. Ceiling rounds 0.2 seconds left up to 1.
+                // Clamping avoids an overflowing cast. Ceiling rounds 0.2 seconds left up to 1; rounding
+                // to microseconds first keeps (now + 30) - now, which can be 30.000000000000004, at 30.
                 if (remaining >= int.MaxValue) return int.MaxValue;
-                return (int)Math.Ceiling(remaining);
+                return (int)Math.Ceiling(Math.Round(remaining, 6));
             }
         }
 

@@ -79,6 +79,8 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
     private bool _applicationQuitRequested;
     private bool _allowApplicationQuit;
     private bool _applicationQuitLeaveIssued;
+    // The exit code that a quit delayed by the room leave finishes with; a harness sets it before Application.Quit.
+    public static int ApplicationQuitExitCode;
     private bool _resumeTicketPending;
     private bool _resumePreloadPending;
     private bool _resumeSessionActive;
@@ -1934,7 +1936,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
             }
             PhotonNetwork.SendAllOutgoingCommands();
             _allowApplicationQuit = true;
-            Application.Quit();
+            Application.Quit(ApplicationQuitExitCode);
         }
     }
 
@@ -2078,7 +2080,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
         if (!started)
         {
             _allowApplicationQuit = true;
-            Application.Quit();
+            Application.Quit(ApplicationQuitExitCode);
         }
     }
 
@@ -2103,7 +2105,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
             PhotonNetwork.Disconnect();
         PhotonNetwork.SendAllOutgoingCommands();
         _allowApplicationQuit = true;
-        Application.Quit();
+        Application.Quit(ApplicationQuitExitCode);
     }
 
     /// <summary>

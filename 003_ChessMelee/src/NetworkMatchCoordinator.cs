@@ -2873,9 +2873,15 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
 
         EnsureDeadlineForCurrentTurn();
         // GamePanel's end-turn button writes timeLimit = 0 over a shown time: the Master spends
-        // its running deadline.
-        if (PhotonNetwork.IsMasterClient && GameMgr.Instance.timeLimit == 0 && _lastRenderedTime > 0)
-            _turnClock.Restore(_turnClock.TurnNumber, _turnClock.Anchor, _turnClock.Anchor);
+        // its running deadline; a guest sends the timeout as its action intent.
+        if (GameMgr.Instance.timeLimit == 0 && _lastRenderedTime > 0)
+        {
+            if (PhotonNetwork.IsMasterClient)
+                _turnClock.Restore(_turnClock.TurnNumber, _turnClock.Anchor, _turnClock.Anchor);
+            else
+                SubmitActionIntent(new ChessMelee.Core.TurnTimeoutAction(
+                    ChessMelee.RuntimeRules.CoreGameSession.Instance.State.CurrentTeam));
+        }
         int remaining = GetAuthoritativeRemainingSeconds();
         if (remaining != _lastRenderedTime || GameMgr.Instance.timeLimit != remaining)
         {

@@ -58,6 +58,11 @@ namespace ChessMelee.Tests
             deadline.StartTurn(2, 30.0);
             Assert.True(deadline.IsForTurn(2));
             Assert.False(deadline.TimeoutClaimed);
+
+            // A just-started 30 s turn reads 30 at a start time where (now + 30) - now is 30.000000000000004.
+            clock.Set(40.4);
+            deadline.StartTurn(3, 30.0);
+            Assert.Equal(30, deadline.RemainingSeconds);
         }
 
         [Fact]

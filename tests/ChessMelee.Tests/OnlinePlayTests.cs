@@ -164,6 +164,14 @@ namespace ChessMelee.Tests
             Assert.Equal(4, Board(m).Split('\n').Length);
             Assert.Equal(Board(m), Board(g));
 
+            // The guest's end-turn on its own turn goes to the Master as a timeout and passes the turn on both,
+            // well before the 30 s clock would.
+            guest.Send("click buttonEnd");
+            g = guest.WaitFor(s => s.Contains("text textRound \"回合六\""), 15000);
+            m = master.WaitFor(s => s.Contains("text textRound \"回合六\""), Wait);
+            Assert.Equal(5, Board(m).Split('\n').Length);
+            Assert.Equal(Board(m), Board(g));
+
             guest.Send("click buttonConced");
             m = master.WaitFor(s => s.Contains("panel OverPanel(Clone)"), Wait);
             g = guest.WaitFor(s => s.Contains("panel OverPanel(Clone)"), Wait);
@@ -406,8 +414,12 @@ namespace ChessMelee.Tests
             Assert.Equal(1, after.GetProperty("localOwnedPlayerCount").GetInt32());
             PlayMoves(c, d, 2);
             Agree(c, d);
+            // A failed run in a room leaves the room on quit and then exits with the harness's code 5.
+            Assert.Equal("PASS", d.Command("fail").GetProperty("status").GetString());
+            Assert.True(d.Process.WaitForExit(Wait));
+            Assert.Equal(5, d.Process.ExitCode);
+            Assert.Contains("\"status\": \"FAIL\"", File.ReadAllText(Path.Combine(d.Output, "final.json")));
             FinalizePasses(c);
-            FinalizePasses(d);
         }
     }
 }

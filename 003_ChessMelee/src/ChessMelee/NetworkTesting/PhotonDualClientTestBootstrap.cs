@@ -1147,6 +1147,7 @@ namespace ChessMelee.NetworkTesting
         private static IEnumerator QuitNextFrame(int exitCode)
         {
             yield return null;
+            NetworkLobbyMgr.ApplicationQuitExitCode = exitCode;
             Application.Quit(exitCode);
         }
 
