@@ -250,7 +250,7 @@ namespace ChessMelee.Core
             }
 
             // Concede and disconnect forfeit may come from either team at any time. Other actions
-            // are tied to CurrentTeam only under AlternatingForced.
+            // are tied to CurrentTeam only under Alternating.
             if (!(action is ConcedeAction) &&
                 !(action is DisconnectForfeitAction) &&
                 state.Configuration.TurnPolicy == TurnPolicy.Alternating &&

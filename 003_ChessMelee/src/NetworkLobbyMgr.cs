@@ -1967,7 +1967,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
             GameMgr.Instance.CurrentMode == GameMgr.GameMode.Network,
             gameplayFinished,
             PhotonMatchRoomPolicy.IsPlayingRoom(PhotonNetwork.CurrentRoom));
-        // Only the PreserveReturnSeat disposition keeps the seat. Any other outcome publishes "not
+        // Only the PreserveSeat disposition keeps the seat. Any other outcome publishes "not
         // suspended" and clears the ticket.
         bool preserveSeat = disposition == NetworkExitDisposition.PreserveSeat;
         bool retireBothSuspended = false;

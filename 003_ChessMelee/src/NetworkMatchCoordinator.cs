@@ -176,7 +176,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
     public string DiagnosticDisconnectCause => _lastDisconnectCause.ToString();
 
     /// <summary>
-    /// Input stays frozen until recovery is Stable, no snapshot is being applied, no intent is in
+    /// Input stays frozen until recovery is Ready, no snapshot is being applied, no intent is in
     /// flight, an authoritative snapshot is held and no rematch barrier is up.
     /// </summary>
     public bool IsLocalInputFrozen =>
@@ -402,7 +402,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
                 PhotonNetwork.CurrentRoom);
         if (resumeRoom)
         {
-            // Resuming a persisted room steps through Disconnected and Reconnecting so the state
+            // Resuming a persisted room steps through NetworkLost and RejoiningRoom so the state
             // machine reaches RestoringPlayer only through legal transitions.
             if (_recoveryState == NetworkRecoveryState.Ready)
                 TransitionRecoveryState(
@@ -3141,7 +3141,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         string reason)
     {
         NetworkRecoveryState previous;
-        // An illegal transition out of a non-terminal state is forced to RecoveryFailed. An
+        // An illegal transition out of a non-terminal state is forced to ServerFailure. An
         // illegal one from a terminal state is ignored, so a terminal state is never left.
         if (!_recoveryStateMachine.TryTransition(next, out previous))
         {
@@ -3233,7 +3233,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         }
 
         _reconnectRoutine = null;
-        // The wait ends early if the state leaves Disconnected, and no try is spent if the room
+        // The wait ends early if the state leaves NetworkLost, and no try is spent if the room
         // was rejoined meanwhile.
         if (_recoveryState != NetworkRecoveryState.NetworkLost ||
             PhotonNetwork.InRoom)
@@ -3452,7 +3452,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         NetworkRecoveryState terminalState,
         string reason)
     {
-        // Passing a non-terminal state here still ends in RecoveryFailed, so this method always
+        // Passing a non-terminal state here still ends in ServerFailure, so this method always
         // leaves recovery terminal.
         if (!NetworkRecoveryStatePolicy.IsTerminal(terminalState))
             terminalState = NetworkRecoveryState.ServerFailure;
@@ -3465,7 +3465,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         GameMgr.Instance.canAct = false;
         SetRecoveryUi(false, string.Empty);
         Debug.LogError($"[Reconnect] {reason}");
-        // Cancelled is used for deliberate quits and client-side disconnects, and it does not
+        // ExplicitQuit is used for deliberate quits and client-side disconnects, and it does not
         // return to the menu.
         if (terminalState != NetworkRecoveryState.ExplicitQuit &&
             NetworkLobbyMgr.Instance != null)

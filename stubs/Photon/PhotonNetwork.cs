@@ -274,12 +274,12 @@ namespace Photon.Pun
                 return null;
             }
             int viewId = NextViewId();
-            GameObject go = Spawn(prefabName, position, rotation, viewId, _localPlayer.ActorNumber, data);
+            GameObject go = Spawn(prefabName, position, rotation, viewId, _localPlayer.ActorNumber);
             if (go == null)
                 return null;
             float[] q = { rotation.x, rotation.y, rotation.z, rotation.w };
             object[] transform = { position.x, position.y, position.z, q[0], q[1], q[2], q[3] };
-            _conn.Send(new object[] { Msg.Instantiate, prefabName, transform, viewId, group, data });
+            _conn.Send(new object[] { Msg.Instantiate, prefabName, transform, viewId, group });
             return go;
         }
 
@@ -600,7 +600,7 @@ namespace Photon.Pun
                         break;
                     var t = (object[])m[3];
                     Spawn((string)m[2], new Vector3((float)t[0], (float)t[1], (float)t[2]),
-                        new Quaternion((float)t[3], (float)t[4], (float)t[5], (float)t[6]), viewId, creator, (object[])m[6]);
+                        new Quaternion((float)t[3], (float)t[4], (float)t[5], (float)t[6]), viewId, creator);
                     break;
                 }
                 case Msg.PlayerObjectsDestroyed:
@@ -741,7 +741,7 @@ namespace Photon.Pun
             }
         }
 
-        static GameObject Spawn(string prefabName, Vector3 position, Quaternion rotation, int viewId, int creator, object[] data)
+        static GameObject Spawn(string prefabName, Vector3 position, Quaternion rotation, int viewId, int creator)
         {
             GameObject prefab = Resources.Load<GameObject>(prefabName);
             if (prefab == null || prefab.GetComponent<PhotonView>() == null)
@@ -761,7 +761,6 @@ namespace Photon.Pun
             PhotonView view = go.GetComponent<PhotonView>();
             view.ViewID = viewId;
             view.CreatorActorNr = creator;
-            view.instantiationData = data;
             _views[viewId] = view;
             if (wasActive)
                 go.SetActive(true);

@@ -71,8 +71,6 @@ namespace Photon.Pun
 
     public class PhotonView : MonoBehaviour
     {
-        internal object[] instantiationData;
-
         public int ViewID { get; set; }
         public int CreatorActorNr { get; internal set; }
     }

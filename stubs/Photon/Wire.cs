@@ -20,7 +20,7 @@ namespace Photon.Wire
         public const byte SetProps = 5;         // actorNr (0 = room), props, expected
         public const byte SetRoomFlags = 6;     // flags
         public const byte RaiseEvent = 7;       // code, content, receivers, targetActors
-        public const byte Instantiate = 8;      // prefab, transform, viewId, group, data
+        public const byte Instantiate = 8;      // prefab, transform, viewId, group
         public const byte DestroyPlayerObjects = 9; // actorNr
         public const byte DestroyAll = 10;
         public const byte SetScene = 11;        // scene
@@ -37,7 +37,7 @@ namespace Photon.Wire
         public const byte Props = 109;          // actorNr (0 = room), changed
         public const byte RoomFlags = 110;      // flags
         public const byte Event = 111;          // code, content, sender
-        public const byte Instantiated = 112;   // creator, prefab, transform, viewId, group, data
+        public const byte Instantiated = 112;   // creator, prefab, transform, viewId, group
         public const byte PlayerObjectsDestroyed = 113; // actorNr
         public const byte AllDestroyed = 114;
         public const byte Scene = 115;          // scene
@@ -47,11 +47,8 @@ namespace Photon.Wire
 
     internal static class JoinMode
     {
-        public const byte Create = 0;
-        public const byte Join = 1;
         public const byte JoinOrCreate = 2;
         public const byte Rejoin = 3;
-        public const byte JoinRandom = 4;
         public const byte JoinRandomOrCreate = 5;
     }
 

@@ -222,7 +222,7 @@ namespace PhotonServer
                 case Msg.Instantiate:
                     if (conn.Room != null)
                     {
-                        byte[] frame = Frames.Encode(new object[] { Msg.Instantiated, conn.Actor.Number, m[1], m[2], m[3], m[4], m[5] });
+                        byte[] frame = Frames.Encode(new object[] { Msg.Instantiated, conn.Actor.Number, m[1], m[2], m[3], m[4] });
                         conn.Room.Cache.Add(new Cached { Creator = conn.Actor.Number, ViewId = (int)m[3], Frame = frame });
                         BroadcastFrame(conn.Room, conn.Actor, frame);
                     }
@@ -254,9 +254,7 @@ namespace PhotonServer
 
         void HandleJoin(Conn conn, byte mode, string name, Hashtable options, Hashtable filter, int expectedMaxPlayers, Hashtable actorProps)
         {
-            byte kind = mode == JoinMode.Create ? FailKind.Create
-                : mode == JoinMode.JoinRandom || mode == JoinMode.JoinRandomOrCreate ? FailKind.JoinRandom
-                : FailKind.Join;
+            byte kind = mode == JoinMode.JoinRandomOrCreate ? FailKind.JoinRandom : FailKind.Join;
             if (conn.Room != null)
             {
                 Send(conn, Msg.JoinFailed, kind, (short)32750, "Join failed: this client is already joined to a room.");
@@ -267,20 +265,11 @@ namespace PhotonServer
             _rooms.TryGetValue(RoomKey(conn, name), out room);
             switch (mode)
             {
-                case JoinMode.Create:
-                    if (room != null)
-                        Send(conn, Msg.JoinFailed, kind, (short)32766, "A game with the specified id already exist.");
-                    else
-                        CreateAndJoin(conn, name, options, actorProps);
-                    return;
-                case JoinMode.Join:
                 case JoinMode.JoinOrCreate:
                     if (room != null)
                         TryJoin(conn, room, actorProps, kind);
-                    else if (mode == JoinMode.JoinOrCreate)
-                        CreateAndJoin(conn, name, options, actorProps);
                     else
-                        Send(conn, Msg.JoinFailed, kind, (short)32758, "Game does not exist");
+                        CreateAndJoin(conn, name, options, actorProps);
                     return;
                 case JoinMode.Rejoin:
                     TryRejoin(conn, room, kind);
@@ -291,7 +280,7 @@ namespace PhotonServer
                     {
                         TryJoin(conn, match, actorProps, kind);
                     }
-                    else if (mode == JoinMode.JoinRandomOrCreate)
+                    else
                     {
                         if (string.IsNullOrEmpty(name))
                             name = Guid.NewGuid().ToString();
@@ -299,10 +288,6 @@ namespace PhotonServer
                             Send(conn, Msg.JoinFailed, FailKind.Create, (short)32766, "A game with the specified id already exist.");
                         else
                             CreateAndJoin(conn, name, options, actorProps);
-                    }
-                    else
-                    {
-                        Send(conn, Msg.JoinFailed, kind, (short)32760, "No match found");
                     }
                     return;
             }

@@ -51,19 +51,9 @@ namespace UnityEngine
         public static void ReleaseMouse(int button) { Input.up.Add(button); }
 
         /// <summary>
-        /// Clicks the named active object: presses its Button or flips its Toggle when interactable (no
-        /// CanvasGroup above blocking). Returns false when no such control takes the click.
+        /// Presses this object's Button or flips its Toggle when interactable (no CanvasGroup above
+        /// blocking). Returns false when no such control takes the click.
         /// </summary>
-        public static bool Click(string objectName)
-        {
-            foreach (GameObject go in Engine.AllSceneObjects(false))
-            {
-                if (go.name == objectName && Click(go)) return true;
-            }
-            return false;
-        }
-
-        /// <summary>Clicks this object's Button or flips its Toggle, as Click(name) does for the first it finds.</summary>
         public static bool Click(GameObject go)
         {
             UI.Button button = go.GetComponent<UI.Button>();
@@ -83,9 +73,6 @@ namespace UnityEngine
 
         /// <summary>All root objects of the loaded scenes, in order.</summary>
         public static GameObject[] GetRootObjects() { return Engine.roots.ToArray(); }
-
-        /// <summary>The children of a transform, in sibling order.</summary>
-        public static Transform[] GetChildren(Transform t) { return t.children.ToArray(); }
     }
 
     public static class Time

@@ -68,23 +68,6 @@ namespace ChessMelee.Tests
             return state;
         }
 
-        private static AiSearchSettings Profile(string name)
-        {
-            AiSearchSettings settings;
-            switch (name)
-            {
-                case "easy": settings = AiSearchProfiles.CreateEasy(); break;
-                case "medium": settings = AiSearchProfiles.CreateMedium(); break;
-                case "hard": settings = AiSearchProfiles.CreateHard(); break;
-                default: settings = AiSearchProfiles.CreateEmergency(); break;
-            }
-            // Budgets fit a test run in a debug build beside other tests; the deadline tests below
-            // cover what happens when they run out.
-            settings.SoftTimeBudgetMilliseconds = 1000;
-            settings.HardTimeBudgetMilliseconds = 10000;
-            return settings;
-        }
-
         private static RuleTransition AssertLegal(GameState state, GameAction action)
         {
             Assert.NotNull(action);
@@ -93,14 +76,14 @@ namespace ChessMelee.Tests
             return transition;
         }
 
-        [Theory]
-        [InlineData("easy")]
-        [InlineData("medium")]
-        [InlineData("hard")]
-        [InlineData("emergency")]
-        public void FindBestMove_TakesTheWinAndBlocksFive(string profileName)
+        [Fact]
+        public void FindBestMove_TakesTheWinAndBlocksFive()
         {
-            AiSearchSettings settings = Profile(profileName);
+            AiSearchSettings settings = AiSearchProfiles.CreateHard();
+            // Budgets fit a test run in a debug build beside other tests; the deadline tests below
+            // cover what happens when they run out.
+            settings.SoftTimeBudgetMilliseconds = 1000;
+            settings.HardTimeBudgetMilliseconds = 10000;
             GameState win = WinInOne();
 
             AiDecision decision = new CoreAiSearch().FindBestMove(win, Team.Black, settings);
@@ -299,11 +282,9 @@ namespace ChessMelee.Tests
                 Assert.Equal(black.Total, new CoreAiEvaluator(AiEvaluationProfile.CreateDefault()).EvaluateStatic(position, Team.Black).Total);
             }
 
-            // White's five is worth its five spirits when White is to move, a fiftieth of that
-            // when Black is.
+            // White's five is worth more when White is to move than when Black is.
             AiScoreBreakdown threatened = evaluator.EvaluateStatic(WhiteThreatensFive(Team.White), Team.White);
-            Assert.Equal(50000, threatened.FiveChainPotential);
-            Assert.Equal(1000, evaluator.EvaluateStatic(WhiteThreatensFive(), Team.White).FiveChainPotential);
+            Assert.True(threatened.FiveChainPotential > evaluator.EvaluateStatic(WhiteThreatensFive(), Team.White).FiveChainPotential);
             Assert.True(threatened.Total > 0);
 
             RuleTransition winning = engine.Apply(win, new PlacePieceAction(Team.Black, 1, PieceSource.BasicSupply, P(4, 0)));

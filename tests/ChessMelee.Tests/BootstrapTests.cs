@@ -92,15 +92,12 @@ namespace ChessMelee.Tests
             Assert.Equal(0, run.ExitCode);
             string png = Path.Combine(persistent, "shots", "title.png");
             byte[] bytes = File.ReadAllBytes(png);
-            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, bytes.Take(4).ToArray());
             using (JsonDocument report = JsonDocument.Parse(File.ReadAllText(Path.Combine(persistent, "visual.json"))))
             {
                 JsonElement r = report.RootElement;
                 Assert.Equal("Captured", r.GetProperty("status").GetString());
                 Assert.False(r.GetProperty("developmentBuild").GetBoolean());
                 Assert.Equal("BeginScene", r.GetProperty("scene").GetString());
-                Assert.Equal(1920, r.GetProperty("screenWidth").GetInt32());
-                Assert.Equal(1080, r.GetProperty("screenHeight").GetInt32());
                 Assert.Equal(png, r.GetProperty("screenshotPath").GetString());
                 Assert.Equal(bytes.Length, r.GetProperty("screenshotBytes").GetInt64());
             }

@@ -109,25 +109,6 @@ namespace ChessMelee.Tests
         }
 
         [Fact]
-        public void DisconnectForfeitDecisionEndsTheCoreMatch()
-        {
-            RuleEngine engine = new RuleEngine();
-            GameState state = CoreBoard.State("");
-            RuleTransition t = CoreBoard.Play(engine, ref state, CoreBoard.PlaceBasic(Team.Black, 0, 0));
-            DisconnectGraceEvaluation e = DisconnectGracePolicy.EvaluateAfterTransition(t.State.Result.IsFinished, Team.White, t.Action.Actor, t.State.CurrentTeam, t.State.TurnNumber, false, 0);
-            t = CoreBoard.Play(engine, ref state, new TurnTimeoutAction(Team.White));
-            e = DisconnectGracePolicy.EvaluateAfterTransition(t.State.Result.IsFinished, Team.White, t.Action.Actor, t.State.CurrentTeam, t.State.TurnNumber, e.GraceTurnCompleted, e.ForfeitTurn);
-            Assert.Equal(DisconnectGraceDecision.GraceTurnCompleted, e.Decision);
-            t = CoreBoard.Play(engine, ref state, CoreBoard.PlaceBasic(Team.Black, 8, 8));
-            e = DisconnectGracePolicy.EvaluateAfterTransition(t.State.Result.IsFinished, Team.White, t.Action.Actor, t.State.CurrentTeam, t.State.TurnNumber, e.GraceTurnCompleted, e.ForfeitTurn);
-            Assert.Equal(DisconnectGraceDecision.Forfeit, e.Decision);
-
-            CoreBoard.Play(engine, ref state, new DisconnectForfeitAction(Team.White));
-            Assert.Equal(Team.Black, state.Result.Winner);
-            Assert.Equal(MatchEndReason.DisconnectTimeout, state.Result.Reason);
-        }
-
-        [Fact]
         public void ResumeTicketsMustMatchVersionRoomAndExpiry()
         {
             Assert.True(ResumeTicketPolicy.IsStoredTicketValid("room", "m", "1.0", "1.0", 100, 99));

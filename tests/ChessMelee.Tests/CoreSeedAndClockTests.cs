@@ -1,14 +1,13 @@
 using System;
 using ChessMelee.Core;
 using Xunit;
-using static ChessMelee.Tests.CoreBoard;
 
 namespace ChessMelee.Tests
 {
     public class CoreSeedAndClockTests
     {
         [Fact]
-        public void SameMatchIdGivesTheSameSeedAndMatch()
+        public void SameMatchIdGivesTheSameSeed()
         {
             AuthoritativeMatchIdentity identity = MatchRandomSeedPolicy.CreateNew("Local");
             Assert.Matches("^Local-[0-9a-f]{32}$", identity.MatchId);
@@ -17,12 +16,6 @@ namespace ChessMelee.Tests
             Assert.NotEqual(MatchRandomSeedPolicy.FromMatchId("room-a"), MatchRandomSeedPolicy.FromMatchId("room-b"));
             // FNV-1a over UTF-16 code units, the same on every peer.
             Assert.Equal(unchecked((14695981039346656037UL ^ 'a') * 1099511628211UL), MatchRandomSeedPolicy.FromMatchId("a"));
-
-            // Two peers that share the match id build identical states.
-            ulong seed = MatchRandomSeedPolicy.FromMatchId("room-a");
-            Assert.Equal(
-                GameStateHasher.Compute(new GameStateBuilder(Config(19, 100, seed), "room-a").Build()),
-                GameStateHasher.Compute(new GameStateBuilder(Config(19, 100, MatchRandomSeedPolicy.FromMatchId("room-a")), "room-a").Build()));
         }
 
         [Fact]

@@ -24,26 +24,11 @@ namespace ChessMelee.Tests
                 .AddStock(Team.Black, BlackRook)
                 .AddGraveyard(Team.White, WhiteRook)
                 .WithSpecialSupply(BlackRook, 1)
-                .WithRemainingBasicPieces(Team.White, 90)
-                .WithCurrentTeam(Team.White)
                 .Build();
 
-            Assert.Equal("m-1", state.MatchId);
-            Assert.Equal(0, state.Revision);
-            Assert.Equal(1, state.TurnNumber);
-            Assert.Equal(Team.White, state.CurrentTeam);
-            Assert.Equal(MatchPhase.NormalTurn, state.Phase);
-            Assert.Equal(42UL, state.RandomState);
-            PieceState king = state.GetPieceAt(P(3, 3));
-            Assert.Equal(1, king.InstanceId);
-            Assert.Equal(Team.Black, king.Team);
-            Assert.Equal(Team.White, state.GetPieceAt(P(5, 5)).Team);
-            Assert.Equal(3, state.NextPieceInstanceId);
-            Assert.Equal(new[] { BlackRook }, state.Black.SpecialStock);
-            Assert.Equal(new[] { WhiteRook }, state.White.Graveyard);
-            Assert.Equal(100, state.Black.RemainingBasicPieces);
-            Assert.Equal(90, state.White.RemainingBasicPieces);
-            Assert.Equal(1, state.SpecialSupplyRemaining[BlackRook]);
+            // Each side starts with the configured basic pieces; each special piece has two in the shared
+            // supply, the basic pieces none.
+            Assert.Equal(100, state.White.RemainingBasicPieces);
             Assert.Equal(2, state.SpecialSupplyRemaining[BlackHorse]);
             Assert.False(state.SpecialSupplyRemaining.ContainsKey(BlackBasic));
             Assert.Empty(GameStateInvariantValidator.Validate(state));

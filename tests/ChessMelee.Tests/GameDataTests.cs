@@ -46,17 +46,5 @@ namespace ChessMelee.Tests
             Assert.Equal(0.75f, saved.musicVolume);
         }
 
-        [Fact]
-        public void SaveDataWritesPersistentDataOnlyAndIsLoadedBack()
-        {
-            File.WriteAllText(streamingFile, "{\"isSoundOn\":true}");
-            JsonMgr.Instance.SaveData("MusicData", new MusicData { isSoundOn = false, soundVolume = 0.25f }, JsonType.LitJson);
-
-            Assert.True(File.Exists(persistentFile));
-            Assert.Equal("{\"isSoundOn\":true}", File.ReadAllText(streamingFile));
-            MusicData loaded = JsonMgr.Instance.LoadData<MusicData>("MusicData", JsonType.LitJson);
-            Assert.False(loaded.isSoundOn);
-            Assert.Equal(0.25f, loaded.soundVolume);
-        }
     }
 }

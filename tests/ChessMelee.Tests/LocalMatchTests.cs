@@ -224,8 +224,7 @@ namespace ChessMelee.Tests
             match.Send("click buttonConced", "wait 20");
             match.WaitFor(s => s.Contains("panel OverPanel(Clone)"));
             match.Send("click buttonBack", "wait 40");
-            string back = match.WaitFor(s => s.Contains("scene BeginScene"));
-            Assert.Contains("panel ChoosePanel(Clone)", match.WaitFor(s => s.Contains("panel ChoosePanel(Clone)\n")));
+            string back = match.WaitFor(s => s.Contains("scene BeginScene") && s.Contains("panel ChoosePanel(Clone)\n"));
             Assert.DoesNotContain("GamePanel", back);
             Assert.Equal(0, match.Quit().ExitCode);
         }
