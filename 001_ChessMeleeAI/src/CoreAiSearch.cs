@@ -227,9 +227,11 @@ namespace ChessMelee.AI
                         partialRootPrincipalVariation = new List<GameAction>(bestPrincipalVariation);
                     }
 
-                    if (childScore > alpha)
+                    // Alpha stays one below the best score, so a later move that ties it is
+                    // searched exactly and never ties on a cutoff bound.
+                    if (childScore - 1 > alpha)
                     {
-                        alpha = childScore;
+                        alpha = childScore - 1;
                     }
                 }
 

@@ -105,9 +105,11 @@ namespace ChessMelee.AI
                         bestAction = rootCandidates[i];
                     }
 
-                    if (score > alpha)
+                    // Alpha stays one below the best score, so a later move that ties it is
+                    // searched exactly and never ties on a pruned bound.
+                    if (score - 1 > alpha)
                     {
-                        alpha = score;
+                        alpha = score - 1;
                     }
                 }
 

@@ -15,10 +15,12 @@ public class AllDirectionLinePiece : BasePiece
     // 遇到敌子 → 加入并立即停止；遇到己子或墙 → 停止。
     public override List<Vector2Int> GetAvailableMoves()
     {
-        // Unlike the base, there is no null-data or spirit guard here, so this relies on pieceData
-        // being set.
         List<Vector2Int> vectors = new List<Vector2Int>();
         int myVal = FactionMapping.ToBoardValue(pieceColor);
+
+        // 统一隔离、休眠和未配置数据：它们都不得创建候选落点。
+        if (pieceData == null || pieceData.moveRange <= 0 || isSpirit)
+            return vectors;
 
         //四个基础方向
         foreach (Vector2Int dir in dirs)

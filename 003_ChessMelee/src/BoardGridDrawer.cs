@@ -25,6 +25,8 @@ public class BoardGridDrawer : MonoBehaviour
 
     // 线条容器
     private GameObject linesContainer;
+    // 未指定材质时所有线条共用的运行时材质
+    private Material runtimeLineMaterial;
 
     private void Start()
     {
@@ -102,10 +104,12 @@ public class BoardGridDrawer : MonoBehaviour
         }
         else
         {
-            // Each line without a shared material gets its own new material instance, so a 19
-            // board creates 40 of them.
-            lr.material = new Material(Shader.Find("Sprites/Default"));
-            lr.material.color = lineColor;
+            // Lines without a shared material share one runtime material, made once per drawer,
+            // so redraws do not pile up new ones.
+            if (runtimeLineMaterial == null)
+                runtimeLineMaterial = new Material(Shader.Find("Sprites/Default"));
+            runtimeLineMaterial.color = lineColor;
+            lr.material = runtimeLineMaterial;
         }
 
         lr.sortingOrder = sortingOrder;

@@ -230,8 +230,9 @@ public sealed class ChessPieceAnimator : MonoBehaviour
         if (controller == null)
         {
             // With no override controller the Animator stays disabled, and TryGetAnimator then
-            // rejects it because the controller is null.
+            // rejects it because the controller is cleared.
             animator.enabled = false;
+            animator.runtimeAnimatorController = null;
             Debug.LogWarning($"[{nameof(ChessPieceAnimator)}] Missing animator override for {piece.pieceData.res}. Expected Resources path: {GetControllerResourcesPath(piece.pieceData.res)}");
             return;
         }

@@ -923,7 +923,8 @@ public sealed class ComboHintController : MonoBehaviour
                     // Each edge is phase-shifted by 0.21 of a cycle (edge 3 by 0.63), so
                     // brightness appears to travel around the border instead of all edges pulsing
                     // together.
-                    c.a = Mathf.Lerp(0.34f, 0.58f, Mathf.Repeat(k + i * 0.21f, 1f));
+                    float edgeK = (Mathf.Sin((t / 1.35f + i * 0.21f) * Mathf.PI * 2f) + 1f) * 0.5f;
+                    c.a = Mathf.Lerp(0.34f, 0.58f, edgeK);
                     screenBorderEdges[i].color = c;
                 }
             }

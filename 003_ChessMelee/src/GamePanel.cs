@@ -219,9 +219,9 @@ public class GamePanel : BasePanel
             return null;
         }
 
-        // In network mode the player whose view was created locally wins; otherwise, or if none
-        // matches, the first found player is used, and with several players that pick has no set
-        // order.
+        // In network mode only the player whose view was created locally counts; until it spawns
+        // none is found and binding retries. Otherwise the first found player is used, and with
+        // several players that pick has no set order.
         if (GameMgr.Instance.CurrentMode == GameMgr.GameMode.Network)
         {
             foreach (var candidate in players)
@@ -236,6 +236,7 @@ public class GamePanel : BasePanel
                     return candidate;
                 }
             }
+            return null;
         }
 
         return players[0];

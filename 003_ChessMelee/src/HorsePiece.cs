@@ -12,7 +12,9 @@ public class HorsePiece : BasePiece
     public override List<Vector2Int> GetAvailableMoves()
     {
         List<Vector2Int> vectors = new List<Vector2Int>();
-        // No spirit or null-data guard; a spirit horse still gets moves.
+        // 统一隔离、休眠和未配置数据：它们都不得创建候选落点。
+        if (pieceData == null || isSpirit)
+            return vectors;
         int myVal = FactionMapping.ToBoardValue(pieceColor);
 
         foreach (Vector2Int mv in HorseOffsets)

@@ -15,10 +15,13 @@ public class LinePiece : BasePiece
         List<Vector2Int> vectors = new List<Vector2Int>();
         int myVal = FactionMapping.ToBoardValue(pieceColor);
 
+        // 统一隔离、休眠和未配置数据：它们都不得创建候选落点。
+        if (pieceData == null || pieceData.moveRange <= 0 || isSpirit)
+            return vectors;
+
         //四个基础方向
         foreach (Vector2Int dir in dirs)
         {
-            // No null-data or spirit guard, unlike the base.
             for(int step = 1; step <= pieceData.moveRange; step++)
             {
                 int r = row + dir.y * step;

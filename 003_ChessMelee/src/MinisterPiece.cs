@@ -12,7 +12,7 @@ public class MinisterPiece : BasePiece
     public override List<Vector2Int> GetAvailableMoves()
     {
         List<Vector2Int> vectors = new List<Vector2Int>();
-        if (pieceData == null || pieceData.moveRange <= 0)
+        if (pieceData == null || pieceData.moveRange <= 0 || isSpirit)
             return vectors;
         int myVal = FactionMapping.ToBoardValue(pieceColor);
 

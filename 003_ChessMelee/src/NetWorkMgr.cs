@@ -248,7 +248,11 @@ public class NetWorkMgr : MonoBehaviourPunCallbacks
         Player existingLocalPlayer = FindLocalOwnedPlayer();
         if (existingLocalPlayer != null)
         {
-            TryInitializeLocalNetworkPlayer(existingLocalPlayer);
+            // Seats that are not readable yet are waited for, as for a newly spawned player.
+            if (!TryInitializeLocalNetworkPlayer(existingLocalPlayer) && _localPlayerBootstrapRoutine == null)
+            {
+                _localPlayerBootstrapRoutine = StartCoroutine(WaitForLocalPlayerSeats(existingLocalPlayer));
+            }
             return;
         }
 

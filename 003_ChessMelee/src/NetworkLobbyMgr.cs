@@ -861,6 +861,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
 
         // 联网版每次重新尝试前都清掉旧的断线标记，避免旧 actorNumber 干扰当前匹配流程。
         PhotonSessionPolicy.SetLocalApplicationSuspended(false);
+        _lastHandledRematchEpoch = 0;
 
 
         // 先搜索等待中的房间
@@ -990,7 +991,8 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
 
     /// <summary>
     /// Stops both rematch coroutines, so a stale reload or fallback cannot fire after a reset.
-    /// _lastHandledRematchEpoch is kept on purpose, so old epochs stay rejected.
+    /// _lastHandledRematchEpoch is kept on purpose, so old epochs of the room stay rejected;
+    /// JoinOrCreateRoom clears it, because a new room counts its epochs from the start.
     /// </summary>
     private void ResetRematchState()
     {

@@ -505,7 +505,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
             // treated as divergence, and a snapshot is requested.
             Debug.LogError(
                 "[CoreNetwork] 非 Master 在收到权威确认前提交了本地 Core Transition；已停止上报并请求纠错快照。");
-            StartSnapshotRequestRetry();
+            BeginResync("local_transition_before_commit");
         }
     }
 
@@ -883,7 +883,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
             state.SpecialSupplyRemaining[definitionId] = remaining - 1;
         }
         state.PendingFourChainChoices = 1;
-        state.Phase = ChessMelee.Core.MatchPhase.NormalTurn;
+        state.Phase = ChessMelee.Core.MatchPhase.AwaitingFourChainChoice;
         // The revision is raised, and the changed state must pass the invariant validator before
         // it replaces the live state and is sent out.
         state.Revision++;

@@ -252,6 +252,8 @@ public sealed class PPPanel : BasePanel
         if (state == NetworkLobbyMgr.MatchState.Error)
         {
             SetStatusText(string.IsNullOrWhiteSpace(message) ? "匹配失败，请重试" : message);
+            // An error ends any rematch wait, so the enabled cancel leaves as in matchmaking.
+            _activeShowMode = ShowMode.Matchmaking;
             SetCancelEnabled(true);
             return;
         }

@@ -11,6 +11,7 @@ public class PieceBasket : MonoBehaviour
 
     private bool initialized;
     private bool followActiveTurn;
+    private PieceColor ownColor;
     private SpriteRenderer spriteRenderer;
     private Sprite blueSprite;
     private Sprite redSprite;
@@ -21,6 +22,7 @@ public class PieceBasket : MonoBehaviour
     public void Initialize(PieceColor color, Collider2D basketCollider)
     {
         pieceColor = color;
+        ownColor = color;
         collider2d = basketCollider;
         spriteRenderer = GetComponent<SpriteRenderer>();
         blueSprite = Resources.Load<Sprite>("ChessRes/bluePieceGetImg");
@@ -42,6 +44,12 @@ public class PieceBasket : MonoBehaviour
             return;
         }
 
+        // Leaving shared mode gives the basket back its own colour.
+        if (initialized)
+        {
+            pieceColor = ownColor;
+            ApplySprite(ownColor);
+        }
         RefreshCollider(GameMgr.Instance.pieceColor);
     }
 

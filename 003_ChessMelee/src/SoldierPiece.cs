@@ -11,6 +11,9 @@ public class SoldierPiece : BasePiece
     public override List<Vector2Int> GetAvailableMoves()
     {
         List<Vector2Int> vectors = new List<Vector2Int>();
+        // 统一隔离、休眠和未配置数据：它们都不得创建候选落点。
+        if (pieceData == null || isSpirit)
+            return vectors;
         int board = FactionMapping.ToBoardValue(pieceColor);
         // Blue advances towards higher rows and red towards lower rows, so the same offsets serve
         // both colours.
@@ -27,6 +30,8 @@ public class SoldierPiece : BasePiece
     public override List<Vector2Int> GetEatablePieces(List<Vector2Int> vectors)
     {
         List<Vector2Int> result = new List<Vector2Int>();
+        if (isSpirit)
+            return result;
         int board = FactionMapping.ToBoardValue(pieceColor);
         int forward = pieceColor == PieceColor.Black ? 1 : -1;
 

@@ -35,6 +35,12 @@ public class TutorialMask : MonoBehaviour
         InitMaterial();
     }
 
+    private void OnDestroy()
+    {
+        // The copied material belongs to this mask alone.
+        if (maskMat != null) Destroy(maskMat);
+    }
+
     /// <summary>
     /// Re-stretching on every resize keeps the mask covering the whole screen.
     /// </summary>

@@ -1,16 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
 
-[CreateAssetMenu(fileName = "NewTutorialStage", menuName = "Tutorial/Stage Steps")]
-public class TutorialStageSO : ScriptableObject
-{
-    public int levelId;
-    [Header("整关展示策略")]
-    public bool requireEnemyActionConfirmation;
-    public bool revealEnemyActions;
-    public List<TutorialStep> steps;
-}
-
 /// <summary>
 /// 解耦版 Visualizer: 负责在编辑模式下通过 Gizmos 绘制棋盘网格参考
 /// </summary>

@@ -196,6 +196,30 @@ namespace ChessMelee.Tests
         }
 
         [Fact]
+        public void FindBestMove_RootMoveCutOffAtTheBestScoreDoesNotWinTheTieBreak()
+        {
+            GameState state = Board().AddInitialPiece(1, P(2, 4), false).AddInitialPiece(2, P(6, 5), false)
+                .AddInitialPiece(2, P(5, 3), false).AddInitialPiece(2, P(0, 4), false).Build();
+            // Black at (0,2) sorts first but only ties as a bound: White's reply (0,1) scores exactly the
+            // best score and cuts the search off, while the reply (1,3) makes it worth less.
+            AiSearchSettings core = AiSearchProfiles.CreateMedium();
+            core.MinDepth = 2;
+            core.MaxDepth = 2;
+            core.SoftTimeBudgetMilliseconds = 0;
+            core.HardTimeBudgetMilliseconds = 0;
+            AiDecision decision = new CoreAiSearch().FindBestMove(state, Team.Black, core);
+            Assert.Equal(AiSearchStopReason.Completed, decision.StopReason);
+            Assert.Equal("P:1:0:1:3", CoreAiSearch.GetStableActionKey(decision.Action));
+
+            AiSearchSettings legacy = AiSearchProfiles.CreateLegacyBaseline();
+            legacy.MaxDepth = 2;
+            legacy.TimeBudgetMilliseconds = 60000;
+            decision = new LegacyAiSearch().FindBestMove(state, Team.Black, legacy);
+            Assert.Equal(2, decision.CompletedDepth);
+            Assert.Equal(P(3, 3), Assert.IsType<PlacePieceAction>(decision.Action).Target);
+        }
+
+        [Fact]
         public void FallbackAndTutorialPolicies_PickDeterministicLegalActions()
         {
             GameState empty = Board().Build();

@@ -103,12 +103,13 @@ namespace ChessMelee.Tests
             }
         }
 
-        // Each job refuses the wrong kind of player inside its workflow: a Failed report, the exception
-        // logged, exit code 1.
+        // Each job refuses the wrong kind of player (or, stability, an out-of-range duration) inside its
+        // workflow: a Failed report, the exception logged, exit code 1.
         [Theory]
-        [InlineData(false, "perf.json", "Performance validation requires a Development Player.", "-chessMeleePerformance", "-chessMeleePerformanceResult")]
-        [InlineData(true, "stability.json", "Release stability validation requires a non-Development Player.", "-chessMeleeReleaseStability", "-chessMeleeReleaseStabilityResult")]
-        [InlineData(true, "visual.json", "Release visual capture requires a non-Development Player.", "-chessMeleeReleaseVisualCapture", "-chessMeleeReleaseVisualResult", "-chessMeleeReleaseVisualScreenshot", "shot.png")]
+        [InlineData(false, "perf.json", "InvalidOperationException: Performance validation requires a Development Player.", "-chessMeleePerformance", "-chessMeleePerformanceResult")]
+        [InlineData(true, "stability.json", "InvalidOperationException: Release stability validation requires a non-Development Player.", "-chessMeleeReleaseStability", "-chessMeleeReleaseStabilityResult")]
+        [InlineData(false, "stability.json", "ArgumentOutOfRangeException: Duration must be between 60 and 1800 seconds.", "-chessMeleeReleaseStability", "-chessMeleeReleaseStabilityResult", "-chessMeleeReleaseStabilitySeconds", "59")]
+        [InlineData(true, "visual.json", "InvalidOperationException: Release visual capture requires a non-Development Player.", "-chessMeleeReleaseVisualCapture", "-chessMeleeReleaseVisualResult", "-chessMeleeReleaseVisualScreenshot", "shot.png")]
         public void JobsRefuseTheWrongPlayerWithFailedReport(bool development, string result, string message, params string[] arguments)
         {
             string persistent = NewFolder();
@@ -117,7 +118,7 @@ namespace ChessMelee.Tests
             PlayerRun run = Run(persistent, development ? Development : null, 60000, true, args.ToArray());
 
             Assert.Equal(1, run.ExitCode);
-            Assert.Contains("[Exception] InvalidOperationException: " + message, run.Log);
+            Assert.Contains("[Exception] " + message, run.Log);
             using (JsonDocument report = JsonDocument.Parse(File.ReadAllText(Path.Combine(persistent, result))))
             {
                 Assert.Equal("Failed", report.RootElement.GetProperty("status").GetString());
@@ -127,8 +128,8 @@ namespace ChessMelee.Tests
             Assert.False(File.Exists(Path.Combine(persistent, "shot.png")));
         }
 
-        // A missing required path (visual capture) or an out-of-range duration (stability) throws in Start
-        // before any report: the exception is logged, nothing is written, the game stays up until quit.
+        // A missing required path (visual capture) throws in Start before any report: the exception is
+        // logged, nothing is written, the game stays up until quit.
         [Fact]
         public void ArgumentsRefusedInStartLeaveNoReport()
         {
@@ -138,8 +139,6 @@ namespace ChessMelee.Tests
                       Arguments = new[] { "-chessMeleeReleaseVisualCapture", "-chessMeleeReleaseVisualResult", "visual.json" } },
                 new { Expected = "InvalidOperationException: Missing required command-line argument -chessMeleeReleaseVisualResult.",
                       Arguments = new[] { "-chessMeleeReleaseVisualCapture", "-chessMeleeReleaseVisualScreenshot", "shot.png" } },
-                new { Expected = "ArgumentOutOfRangeException: Duration must be between 60 and 1800 seconds.",
-                      Arguments = new[] { "-chessMeleeReleaseStability", "-chessMeleeReleaseStabilitySeconds", "59", "-chessMeleeReleaseStabilityResult", "stability.json" } },
             };
             Parallel.ForEach(cases, c =>
             {
@@ -171,7 +170,6 @@ namespace ChessMelee.Tests
                     Assert.Contains(c.Expected, errors[0]);
                     Assert.False(File.Exists(Path.Combine(persistent, "visual.json")));
                     Assert.False(File.Exists(Path.Combine(persistent, "shot.png")));
-                    Assert.False(File.Exists(Path.Combine(persistent, "stability.json")));
                 }
             });
         }

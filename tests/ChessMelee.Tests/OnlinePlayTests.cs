@@ -203,6 +203,30 @@ namespace ChessMelee.Tests
             Assert.Single(new HashSet<string>(Regex.Matches(master.Log + guest.Log, @"Joined Room: (\S+),").Select(x => x.Groups[1].Value)));
             guest.Send("tap 4.5 0", "wait 10", "tap -1.5375 0");
             master.WaitFor(s => s.Contains("[blueBasic] at (-1.54, 0)") && s.Contains("回合二"), Wait);
+
+            // Back to the menus and matched into a new room, whose rematch epochs start again at 1.
+            master.Send("click buttonConced");
+            foreach (PlayerSession p in new[] { master, guest })
+            {
+                p.WaitFor(s => s.Contains("panel OverPanel(Clone)"), Wait);
+                p.Send("click buttonBack");
+                p.WaitFor(s => s.Contains("panel ChoosePanel(Clone)"), Wait);
+            }
+            int waited = Regex.Matches(master.Log, "WaitingOpponent").Count;
+            master.Send("click buttonConect", "wait 10", "click btnLevel1");
+            Stopwatch joining = Stopwatch.StartNew();
+            while (Regex.Matches(master.Log, "WaitingOpponent").Count == waited && joining.ElapsedMilliseconds < Wait) Thread.Sleep(50);
+            guest.Send("click buttonConect", "wait 10", "click btnLevel1");
+            master.WaitFor(s => s.Contains("panel GamePanel(Clone)") && !s.Contains("PPPanel"), Wait);
+            guest.WaitFor(s => s.Contains("panel GamePanel(Clone)") && !s.Contains("LevelPanel"), Wait);
+            Assert.Equal(2, new HashSet<string>(Regex.Matches(master.Log + guest.Log, @"Joined Room: (\S+),").Select(x => x.Groups[1].Value)).Count);
+            guest.Send("click buttonConced");
+            master.WaitFor(s => s.Contains("panel OverPanel(Clone)"), Wait);
+            guest.WaitFor(s => s.Contains("panel OverPanel(Clone)"), Wait);
+            master.Send("click buttonReStart");
+            guest.Send("click buttonReStart");
+            guest.WaitFor(s => s.Contains("text textRound \"回合一\"") && !s.Contains("OverPanel") && !s.Contains("PPPanel"), Wait);
+            Assert.Equal(2, Regex.Matches(master.Log, @"\[Rematch\] 新对局已开放 epoch=1").Count);
             Assert.DoesNotContain("[Exception]", master.Log + guest.Log);
         }
 
@@ -413,7 +437,12 @@ namespace ChessMelee.Tests
             Assert.Equal(before.GetProperty("stateHash").GetString(), after.GetProperty("stateHash").GetString());
             Assert.Equal(1, after.GetProperty("localOwnedPlayerCount").GetInt32());
             PlayMoves(c, d, 2);
-            Agree(c, d);
+            long version = Agree(c, d).GetProperty("stateVersion").GetInt64();
+            // The Master's four-chain preparation becomes its core state and reaches the guest at that revision.
+            JsonElement prepared = (guest == c ? d : c).Command("prepare_four_chain");
+            Assert.True(prepared.GetProperty("status").GetString() == "PASS", prepared.ToString());
+            Assert.Equal(version + 1, prepared.GetProperty("stateVersionAfter").GetInt64());
+            Assert.Equal(version + 1, Agree(c, d).GetProperty("stateVersion").GetInt64());
             // A failed run in a room leaves the room on quit and then exits with the harness's code 5.
             Assert.Equal("PASS", d.Command("fail").GetProperty("status").GetString());
             Assert.True(d.Process.WaitForExit(Wait));

@@ -55,10 +55,24 @@ namespace ChessMelee.Performance
                 resultPath = Path.Combine(Application.persistentDataPath, "chess-melee-release-stability.json");
             }
 
-            ReleaseStabilityReport report = CreateReport(ParseDurationSeconds());
             Exception failure = null;
+            int durationSeconds = 0;
+            try
+            {
+                durationSeconds = ParseDurationSeconds();
+            }
+            catch (ArgumentOutOfRangeException exception)
+            {
+                // A refused duration still ends in a Failed report and a quit, like the workflow.
+                failure = exception;
+            }
+
+            ReleaseStabilityReport report = CreateReport(durationSeconds);
             var workflow = new Stack<IEnumerator>();
-            workflow.Push(RunValidation(report));
+            if (failure == null)
+            {
+                workflow.Push(RunValidation(report));
+            }
             while (workflow.Count > 0)
             {
                 bool moved;
