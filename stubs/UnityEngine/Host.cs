@@ -20,9 +20,9 @@ namespace UnityEngine
         public static Action<string> SceneBuilder;
 
         public static string PersistentDataPath = Path.Combine(Path.GetTempPath(), "ChessMelee");
-        public static string StreamingAssetsPath = Path.Combine("003_ChessMelee", "StreamingAssets");
+        public static string StreamingAssetsPath = Path.Combine("ChessMelee", "StreamingAssets");
         /// <summary>The folder holding the Resources.Load files (&lt;path&gt;.json).</summary>
-        public static string ResourcesPath = Path.Combine("003_ChessMelee", "Resources");
+        public static string ResourcesPath = Path.Combine("ChessMelee", "Resources");
         public static bool IsDebugBuild;
         public static int ScreenWidth = 1920;
         public static int ScreenHeight = 1080;

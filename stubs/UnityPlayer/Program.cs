@@ -79,18 +79,18 @@ namespace UnityPlayer
             return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
         }
 
-        // 003_ChessMelee/<folder>, looked for above the working directory, then above the program.
+        // ChessMelee/<folder>, looked for above the working directory, then above the program.
         private static string FindGameFolder(string folder)
         {
             foreach (string start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
             {
                 for (DirectoryInfo dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
                 {
-                    string candidate = Path.Combine(dir.FullName, "003_ChessMelee", folder);
+                    string candidate = Path.Combine(dir.FullName, "ChessMelee", folder);
                     if (Directory.Exists(candidate)) return candidate;
                 }
             }
-            return Path.GetFullPath(Path.Combine("003_ChessMelee", folder));
+            return Path.GetFullPath(Path.Combine("ChessMelee", folder));
         }
 
         private static void RunInitializers(Assembly game, RuntimeInitializeLoadType when)
