@@ -150,7 +150,7 @@ namespace ChessMelee.Core
             PieceState king = FindKing(state, piece.Team);
             if (king == null) return;
             int minRow = king.Position.Row - 1, maxRow = king.Position.Row + 1, minColumn = king.Position.Column - 1, maxColumn = king.Position.Column + 1;
-            bool started = IsInRectangle(piece.Position, minRow, maxRow, minColumn, maxColumn);
+            bool startsInSurround = IsInRectangle(piece.Position, minRow, maxRow, minColumn, maxColumn);
             // On the king's row or column, the guard slides diagonally with its steps pointing
             // toward the king.
             if (piece.Position.Row == king.Position.Row || piece.Position.Column == king.Position.Column)
@@ -158,7 +158,7 @@ namespace ChessMelee.Core
                 List<CellPosition> rayDirections = GetGuardDirectionsTowardKing(piece.Position, king.Position);
                 AddGuardRays(state, piece, king.Position, minRow, maxRow, minColumn, maxColumn, rayDirections, targets);
             }
-            else if (started)
+            else if (startsInSurround)
             {
                 for (int d = 0; d < DiagonalDirections.Length; d++)
                 {
@@ -194,12 +194,12 @@ namespace ChessMelee.Core
                     CellPosition target = Offset(piece.Position, directions[d], distance);
                     if (!state.IsInside(target)) break;
                     PieceState occupant = state.GetPieceAt(target);
-                    bool canContinueAfterOccupied = IsInRectangle(target, minRow, maxRow, minColumn, maxColumn) || target.Row == king.Row || target.Column == king.Column;
+                    bool haltsOnArrival = IsInRectangle(target, minRow, maxRow, minColumn, maxColumn) || target.Row == king.Row || target.Column == king.Column;
                     if (occupant == null) targets.Add(target);
                     else { if (CanCapture(piece, occupant)) targets.Add(target); break; }
                     // Entering the surround or reaching the king's row or column stops the ray,
                     // even on an empty cell, so the guard halts on arrival.
-                    if (canContinueAfterOccupied) break;
+                    if (haltsOnArrival) break;
                 }
             }
         }
