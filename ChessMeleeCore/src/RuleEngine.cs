@@ -25,7 +25,7 @@ namespace ChessMelee.Core
         /// </summary>
         public StateDelta ApplyInPlace(GameState state, GameAction action, out RuleTransition transition)
         {
-            if ((object)state == null)
+            if (state == null)
             {
                 throw new ArgumentNullException("state");
             }
@@ -54,12 +54,12 @@ namespace ChessMelee.Core
         /// </summary>
         public void Undo(GameState state, StateDelta delta)
         {
-            if ((object)state == null)
+            if (state == null)
             {
                 throw new ArgumentNullException("state");
             }
 
-            if ((object)delta == null)
+            if (delta == null)
             {
                 throw new ArgumentNullException("delta");
             }
@@ -79,7 +79,7 @@ namespace ChessMelee.Core
         public List<GameAction> GetLegalActions(GameState state, Team actor)
         {
             List<GameAction> actions = new List<GameAction>();
-            if ((object)state == null || state.Result.IsFinished || actor != state.CurrentTeam)
+            if (state == null || state.Result.IsFinished || actor != state.CurrentTeam)
             {
                 return actions;
             }
@@ -227,12 +227,12 @@ namespace ChessMelee.Core
 
         private static RuleResult ValidateCommon(GameState state, GameAction action)
         {
-            if ((object)state == null)
+            if (state == null)
             {
                 return RuleResult.Reject(RuleRejectionCode.NullState, "State is required.");
             }
 
-            if ((object)action == null)
+            if (action == null)
             {
                 return RuleResult.Reject(RuleRejectionCode.NullAction, "Action is required.");
             }
