@@ -268,9 +268,8 @@ namespace ChessMelee.Core
             return AdvanceRandom(RandomState);
         }
 
-        private static ulong AdvanceRandom(ulong current)
+        private static ulong AdvanceRandom(ulong value)
         {
-            ulong value = current;
             // Deterministic xorshift is persisted in snapshots and reproduced by every peer.
             value ^= value << 13;
             value ^= value >> 7;
@@ -596,7 +595,7 @@ namespace ChessMelee.Core
             for (int i = 0; i < value.Length; i++)
             {
                 // Each UTF-16 code unit is hashed separately. No culture or encoding is involved.
-                Add(ref hash, (int)value[i]);
+                Add(ref hash, value[i]);
             }
         }
     }
