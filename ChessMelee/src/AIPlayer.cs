@@ -357,7 +357,7 @@ public sealed class AIPlayer : MonoBehaviour
         AiDecision originalDecision, System.Action<bool> completed)
     {
         // The loop bound scales with the board area, for example 8×8×2 = 128 steps, with at least
-        // 16, so a rule that never leaves AwaitingFourChain cannot hang the coroutine.
+        // 16, so a rule that never leaves AwaitingFourChainChoice cannot hang the coroutine.
         int safety = CoreGameSession.Instance.IsInitialized
             ? Mathf.Max(16, CoreGameSession.Instance.State.BoardSize *
                 CoreGameSession.Instance.State.BoardSize * 2)

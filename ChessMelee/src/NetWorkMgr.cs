@@ -444,7 +444,7 @@ public class NetWorkMgr : MonoBehaviourPunCallbacks
         }
 
         // Without frozen seats, the master client plays White. Frozen seats, when present and
-        // matching this actor/UserId, override that: White is White and anything else is Black.
+        // matching this actor/UserId, override that: Team.White plays White and anything else Black.
         PieceColor playerColor = PhotonNetwork.IsMasterClient ? PieceColor.White : PieceColor.Black;
         if (PhotonMatchRoomPolicy.TryGetFrozenSeats(PhotonNetwork.CurrentRoom, out FrozenSeatAssignment seats) &&
             PhotonNetwork.LocalPlayer != null &&
