@@ -191,7 +191,7 @@ public class Player : MonoBehaviour
             basket.Initialize(color, playerBasket.GetComponent<Collider2D>());
     }
 
-    #region [ 整合后的状态机方法 - 物理强制清理版 ]
+    #region [ 状态机方法 ]
 
     public IPlayerState GetCurrentState()
     {
@@ -959,7 +959,7 @@ public class Player : MonoBehaviour
             && NetworkMatchCoordinator.Instance.IsLocalInputFrozen)
             return;
 
-        // An empty stack also counts as clean; line 876 then pushes Idle so the next turn starts
+        // An empty stack also counts as clean; the check below then pushes Idle so the next turn starts
         // from a known state.
         bool isStateClean = (stateStack.Count == 0) ||
                             (stateStack.Count == 1 && stateStack.Peek() is StateIdle);
