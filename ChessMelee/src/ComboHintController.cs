@@ -325,14 +325,14 @@ public sealed class ComboHintController : MonoBehaviour
             return;
 
         PooledPlayerMarker pooledMarker = marker.GetComponent<PooledPlayerMarker>();
-        ComboHintMarkerPulse alreadyPulsing = marker.GetComponent<ComboHintMarkerPulse>();
+        ComboHintMarkerPulse pulse = marker.GetComponent<ComboHintMarkerPulse>();
         // Pooled markers carry their own enhanced flag, so one already enhanced is not re-skinned
         // or re-added even after its pulse ends.
         if (pooledMarker != null && pooledMarker.IsFourChainEnhanced)
             return;
         // Markers without a pool component have no flag, so a live pulse is the only sign they are
         // already enhanced.
-        if (pooledMarker == null && alreadyPulsing != null && alreadyPulsing.IsPulsing)
+        if (pooledMarker == null && pulse != null && pulse.IsPulsing)
             return;
 
         SpriteRenderer sr = marker.GetComponentInChildren<SpriteRenderer>();
@@ -348,14 +348,14 @@ public sealed class ComboHintController : MonoBehaviour
             sr.color = Color.white;
         }
 
-        if (alreadyPulsing == null)
-            alreadyPulsing = marker.AddComponent<ComboHintMarkerPulse>();
+        if (pulse == null)
+            pulse = marker.AddComponent<ComboHintMarkerPulse>();
 
-        alreadyPulsing.BeginPulse();
+        pulse.BeginPulse();
         // Contains keeps a marker from being advanced twice per frame when a stopped pulse is
         // restarted on the same component.
-        if (!activeMarkerPulses.Contains(alreadyPulsing))
-            activeMarkerPulses.Add(alreadyPulsing);
+        if (!activeMarkerPulses.Contains(pulse))
+            activeMarkerPulses.Add(pulse);
 
         if (pooledMarker != null)
             pooledMarker.MarkFourChainEnhanced();
@@ -768,14 +768,14 @@ public sealed class ComboHintController : MonoBehaviour
         if (fourChainRoot != null)
             return;
 
-        GameObject root0 = new GameObject("FourChainChoiceOverlay", typeof(RectTransform), typeof(CanvasGroup));
-        root0.transform.SetParent(root, false);
-        fourChainRoot = root0.GetComponent<RectTransform>();
+        GameObject overlayObj = new GameObject("FourChainChoiceOverlay", typeof(RectTransform), typeof(CanvasGroup));
+        overlayObj.transform.SetParent(root, false);
+        fourChainRoot = overlayObj.GetComponent<RectTransform>();
         StretchRect(fourChainRoot, 0f);
         // First sibling keeps the four-chain dim beneath the toast and the red mask inside the
         // overlay root.
         fourChainRoot.SetAsFirstSibling();
-        fourChainGroup = root0.GetComponent<CanvasGroup>();
+        fourChainGroup = overlayObj.GetComponent<CanvasGroup>();
         fourChainGroup.blocksRaycasts = false;
         fourChainGroup.alpha = 0f;
 
@@ -1348,12 +1348,12 @@ public sealed class ComboHintController : MonoBehaviour
 
         // Each radial effect gets its own material copy so setting _Progress on one burst does not
         // affect others playing at the same time; DestroyFxQuad frees it.
-        Material instance = new Material(template);
+        Material materialCopy = new Material(template);
         MeshRenderer renderer = go.GetComponent<MeshRenderer>();
-        renderer.sharedMaterial = instance;
+        renderer.sharedMaterial = materialCopy;
         renderer.sortingOrder = sortingOrder;
 
-        return new RuntimeFxQuad(go, instance);
+        return new RuntimeFxQuad(go, materialCopy);
     }
 
     private Mesh GetQuadMesh()
