@@ -623,13 +623,13 @@ public class TutorialMgr : MonoBehaviour
         UIMgr.Instance.HideUI<GamePanel>(true);
 
         // 异步加载场景
-        AsyncOperation async = SceneManager.LoadSceneAsync("BeginScene");
+        AsyncOperation loadOperation = SceneManager.LoadSceneAsync("BeginScene");
 
         // 切换模式
         GameMgr.Instance.CurrentMode = GameMgr.GameMode.LocalAI;
 
         // 场景加载完成后，再显示教程面板
-        async.completed += (AsyncOperation) =>
+        loadOperation.completed += (operation) =>
         {
             UIMgr.Instance.ShowUI<TutorialPanel>();
         };
