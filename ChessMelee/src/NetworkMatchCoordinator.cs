@@ -3101,11 +3101,11 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         string expectedMatchId = _expectedMatchId;
         if (NetworkLobbyMgr.Instance != null &&
             NetworkLobbyMgr.Instance.TryGetExpectedResumeIdentity(
-                out string telemetryRoomName,
-                out string telemetryMatchId))
+                out string resumeRoomName,
+                out string resumeMatchId))
         {
-            roomName = telemetryRoomName;
-            expectedMatchId = telemetryMatchId;
+            roomName = resumeRoomName;
+            expectedMatchId = resumeMatchId;
         }
         if (string.IsNullOrWhiteSpace(expectedMatchId) &&
             ChessMelee.RuntimeRules.CoreGameSession.Instance.IsInitialized)
