@@ -2617,7 +2617,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
         {
             // The registry refuses a frozen-seat set that differs from the one already frozen for
             // this match, and that ends recovery as incompatible.
-            if (!_seatRegistry.TryFreeze(seats, out string seatError))
+            if (!_seatRegistry.TryFreeze(seats, out _))
             {
                 FailRecoveryTerminal(
                     NetworkRecoveryState.IncompatibleSession,
@@ -3150,8 +3150,7 @@ public sealed class NetworkMatchCoordinator : MonoBehaviourPunCallbacks, IOnEven
             if (NetworkRecoveryStatePolicy.IsTerminal(previous))
                 return;
             next = NetworkRecoveryState.ServerFailure;
-            NetworkRecoveryState terminalPrevious;
-            if (!_recoveryStateMachine.TryTransition(next, out terminalPrevious))
+            if (!_recoveryStateMachine.TryTransition(next, out _))
                 return;
         }
 
