@@ -283,19 +283,19 @@ public class GameMgr
         Debug.LogError("[TurnClock] Local timeout recovery exceeded its safety bound.");
     }
     
-    // [新增] 存储所有棋子的二维数组
+    // 存储所有棋子的二维数组
     private GameObject[,] pieces;
     
-    // [保留] 存储棋盘状态
+    // 存储棋盘状态
     private int[,] board;
     
     // 棋盘管理
     public int blackChessNum;
     public int whiteChessNum;
     
-    // [新增] 存储当前资源（蓝方 / 红方）
+    // 存储当前资源（蓝方 / 红方）
     private Dictionary<PieceColor, List<PieceData>> specialPieceStocks = new Dictionary<PieceColor, List<PieceData>>();
-    // [新增] 存储亡语区 (死亡后的特殊棋子)
+    // 存储亡语区 (死亡后的特殊棋子)
     private Dictionary<PieceColor, List<PieceData>> deadSpecialPieces = new Dictionary<PieceColor, List<PieceData>>();
 
     // 最近棋子
@@ -335,7 +335,7 @@ public class GameMgr
         return new Vector3(x, y, 0);
     }
 
-    // [核心修改] 将世界坐标转换为对齐后的世界坐标 (吸附网格)
+    // 将世界坐标转换为对齐后的世界坐标 (吸附网格)
     public Vector3 GetClampedWorldPos(Vector3 worldPos)
     {
         // 1. 算出偏移量
@@ -439,7 +439,6 @@ public class GameMgr
 
         return DataMgr.Instance.GetPieceDataById(definitionId);
     }
-    // refactor：抽取生成棋子对象
     public GameObject  GeneratePieceGameObject(PieceData piece)
     {
         if (piece == null)
