@@ -329,7 +329,7 @@ public class GameMgr
 
     public Vector3 GetWorldPos(int r, int c)
     {
-        // r 是列索引, c 是行索引
+        // r 是行索引, c 是列索引
         float x = BoardOriginPos.x + c * GridSize;
         float y = BoardOriginPos.y + r * GridSize;
         return new Vector3(x, y, 0);
@@ -1400,23 +1400,22 @@ public class GameMgr
             return false;
         }
 
-        int val = FactionMapping.ToBoardValue(color);
-        board[r, c] = val;
+        board[r, c] = FactionMapping.ToBoardValue(color);
         pieces[r, c] = pieceObj;
 
         if (pieceObj != null)
         {
-            BasePiece archetype = pieceObj.GetComponent<BasePiece>();
-            if (archetype != null)
+            BasePiece boardPiece = pieceObj.GetComponent<BasePiece>();
+            if (boardPiece != null)
             {
-                archetype.SetPosition(r, c);
+                boardPiece.SetPosition(r, c);
             }
         }
 
         // 计数：只有基础棋消耗基础棋库存。
-        BasePiece placedArchetype = pieceObj != null ? pieceObj.GetComponent<BasePiece>() : null;
-        if (placedArchetype != null && placedArchetype.pieceData != null &&
-            !IsSpecialPieceId(placedArchetype.pieceData.id))
+        BasePiece placedPiece = pieceObj != null ? pieceObj.GetComponent<BasePiece>() : null;
+        if (placedPiece != null && placedPiece.pieceData != null &&
+            !IsSpecialPieceId(placedPiece.pieceData.id))
         {
             if (color == PieceColor.Black) blackChessNum--;
             else whiteChessNum--;
@@ -1499,10 +1498,10 @@ public class GameMgr
         board[toR, toC] = board[fromR, fromC];
         board[fromR, fromC] = 0;
 
-        BasePiece archetype = sourceObj.GetComponent<BasePiece>();
-        if (archetype != null)
+        BasePiece movedPiece = sourceObj.GetComponent<BasePiece>();
+        if (movedPiece != null)
         {
-            archetype.SetPosition(toR, toC);
+            movedPiece.SetPosition(toR, toC);
         }
 
         UpdateLastOperateMarker(toR, toC);
