@@ -652,7 +652,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
         // fresh opponent quit from an old one.
         if (targetPlayer != null &&
             changedProps != null &&
-            changedProps.TryGetValue("application_suspended", out object suspendedValue) &&
+            changedProps.TryGetValue(PhotonSessionPolicy.ApplicationSuspendedKey, out object suspendedValue) &&
             suspendedValue is bool)
         {
             bool suspended = (bool)suspendedValue;
@@ -700,8 +700,8 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
                 CompleteRematchLocally();
             }
         }
-        else if (propertiesThatChanged.ContainsKey("match_state") &&
-                 object.Equals(propertiesThatChanged["match_state"], "finished"))
+        else if (propertiesThatChanged.ContainsKey(PhotonMatchRoomPolicy.StateKey) &&
+                 object.Equals(propertiesThatChanged[PhotonMatchRoomPolicy.StateKey], PhotonMatchRoomPolicy.FinishedState))
         {
             NetworkResumeTicket.Clear();
         }
@@ -1199,7 +1199,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
         // must change together.
         object[] payload =
         {
-            6,
+            PhotonMatchRoomPolicy.ProtocolVersion,
             epoch,
             matchId,
             _gameSceneName
@@ -1230,7 +1230,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
         if (!(photonEvent.CustomData is object[] data) ||
             data.Length != 4 ||
             !(data[0] is int protocol) ||
-            protocol != 6 ||
+            protocol != PhotonMatchRoomPolicy.ProtocolVersion ||
             !(data[1] is int epoch) ||
             !(data[2] is string matchId) ||
             !(data[3] is string gameSceneName) ||
@@ -1643,14 +1643,14 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
     private NetworkRoomJoinClassification ClassifyExpectedResumeRoom(Room room)
     {
         string state = PhotonMatchRoomPolicy.GetState(room);
-        bool finished = string.Equals(state, "finished", System.StringComparison.Ordinal);
-        bool active = string.Equals(state, "playing", System.StringComparison.Ordinal) ||
-                     string.Equals(state, "loading", System.StringComparison.Ordinal);
+        bool finished = string.Equals(state, PhotonMatchRoomPolicy.FinishedState, System.StringComparison.Ordinal);
+        bool active = string.Equals(state, PhotonMatchRoomPolicy.PlayingState, System.StringComparison.Ordinal) ||
+                     string.Equals(state, PhotonMatchRoomPolicy.LoadingState, System.StringComparison.Ordinal);
         bool hasFrozenSeats = PhotonMatchRoomPolicy.TryGetFrozenSeats(room, out FrozenSeatAssignment seats) &&
                              seats.IsValid;
         return NetworkRecoveryRoomPolicy.Classify(
             resumeRequested: true,
-            protocolMatches: PhotonMatchRoomPolicy.GetProtocolVersion(room) == 6,
+            protocolMatches: PhotonMatchRoomPolicy.GetProtocolVersion(room) == PhotonMatchRoomPolicy.ProtocolVersion,
             roomFinished: finished,
             roomAllowsResume: active,
             expectedRoomName: _resumeRoomName,
