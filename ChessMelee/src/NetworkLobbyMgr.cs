@@ -814,7 +814,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
             ScheduleMatchJoinRetry("原对局已不可恢复，正在重新匹配...");
             return;
         }
-        // Only full, closed or no-match join failures are retried, up to MaxMatchJoinRetries (4).
+        // Only full, closed or missing-room join failures are retried, up to MaxMatchJoinRetries (4).
         if (ShouldRetryMatchJoin(returnCode))
         {
             ScheduleMatchJoinRetry($"房间状态已变化，正在重新匹配 ({_joinRetryCount + 1}/{MaxMatchJoinRetries})...");
@@ -941,7 +941,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
     }
 
     /// <summary>
-    /// 匹配成功后广播进房协议事件并用PhotonNetWork.LoadLevel加载对局场景
+    /// 匹配成功后广播进房协议事件并用PhotonNetwork.LoadLevel加载对局场景
     /// </summary>
     private void MatchSuccessAndLoadGame(string successMessage = "匹配成功，正在进入对局...")
     {
@@ -1836,7 +1836,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
         if (!_isMatching || _cancelRequested || _shutdownRequested || _joinRetryCount >= MaxMatchJoinRetries)
             return false;
 
-        // 32765 Game full, 32764 Game closed, 32758 no match found.
+        // 32765 Game full, 32764 Game closed, 32758 Game does not exist.
         return returnCode == 32765 || returnCode == 32764 || returnCode == 32758;
     }
 
