@@ -652,7 +652,7 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
         // fresh opponent quit from an old one.
         if (targetPlayer != null &&
             changedProps != null &&
-            changedProps.TryGetValue(PhotonSessionPolicy.ApplicationSuspendedKey, out object suspendedValue) &&
+            changedProps.TryGetValue("application_suspended", out object suspendedValue) &&
             suspendedValue is bool)
         {
             bool suspended = (bool)suspendedValue;
@@ -700,8 +700,8 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
                 CompleteRematchLocally();
             }
         }
-        else if (propertiesThatChanged.ContainsKey(PhotonMatchRoomPolicy.StateKey) &&
-                 object.Equals(propertiesThatChanged[PhotonMatchRoomPolicy.StateKey], PhotonMatchRoomPolicy.FinishedState))
+        else if (propertiesThatChanged.ContainsKey("match_state") &&
+                 object.Equals(propertiesThatChanged["match_state"], "finished"))
         {
             NetworkResumeTicket.Clear();
         }
@@ -1643,9 +1643,9 @@ public sealed class NetworkLobbyMgr : MonoBehaviourPunCallbacks, IOnEventCallbac
     private NetworkRoomJoinClassification ClassifyExpectedResumeRoom(Room room)
     {
         string state = PhotonMatchRoomPolicy.GetState(room);
-        bool finished = string.Equals(state, PhotonMatchRoomPolicy.FinishedState, System.StringComparison.Ordinal);
-        bool active = string.Equals(state, PhotonMatchRoomPolicy.PlayingState, System.StringComparison.Ordinal) ||
-                     string.Equals(state, PhotonMatchRoomPolicy.LoadingState, System.StringComparison.Ordinal);
+        bool finished = string.Equals(state, "finished", System.StringComparison.Ordinal);
+        bool active = string.Equals(state, "playing", System.StringComparison.Ordinal) ||
+                     string.Equals(state, "loading", System.StringComparison.Ordinal);
         bool hasFrozenSeats = PhotonMatchRoomPolicy.TryGetFrozenSeats(room, out FrozenSeatAssignment seats) &&
                              seats.IsValid;
         return NetworkRecoveryRoomPolicy.Classify(
