@@ -12,7 +12,6 @@ public class BeginPanel : BasePanel
     {
         startButton.onClick.AddListener(() =>
         {
-            // The argument true presumably requests a fade-out; its meaning lies in UIMgr.
             UIMgr.Instance.HideUI<BeginPanel>(true);
             UIMgr.Instance.ShowUI<ChoosePanel>();
         });

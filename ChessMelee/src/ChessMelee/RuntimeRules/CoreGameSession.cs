@@ -8,7 +8,7 @@ namespace ChessMelee.RuntimeRules
     /// <summary>
     /// Process-wide authoritative Core session for the current match.
     ///
-    /// Phase 5 introduces the Core state beside the existing Unity mutation
+    /// The Core state sits beside the existing Unity mutation
     /// path. This class is the shared Core owner; later adapters must apply
     /// entire transitions through it rather than creating independent state.
     /// </summary>
@@ -46,7 +46,7 @@ namespace ChessMelee.RuntimeRules
         }
 
         /// <summary>
-        /// Puts the session back to uninitialized; Validate and Apply then reject with InvalidState
+        /// Puts the session back to uninitialized; Validate and Apply then reject with NullState
         /// until Initialize runs.
         /// </summary>
         public void Reset()

@@ -8,7 +8,7 @@ namespace ChessMelee.RuntimeRules
     ///
     /// Existing code uses several incompatible encodings: PieceColor.Black == 0,
     /// PieceColor.White == 1, piece data color 1/-1, terrain value 1/2, and
-    /// fixed King piece IDs 3/10. This class gives Phase 5 one checked contract
+    /// fixed King piece IDs 3/10. This class gives one checked contract
     /// for converting between those representations without changing Unity data.
     /// </summary>
     public static class FactionMapping
