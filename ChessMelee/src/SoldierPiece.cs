@@ -14,7 +14,6 @@ public class SoldierPiece : BasePiece
         // 统一隔离、休眠和未配置数据：它们都不得创建候选落点。
         if (pieceData == null || isSpirit)
             return vectors;
-        int board = FactionMapping.ToBoardValue(pieceColor);
         // Blue advances towards higher rows and red towards lower rows, so the same offsets serve
         // both colours.
         int forward = pieceColor == PieceColor.Black ? 1 : -1;

@@ -58,7 +58,7 @@ namespace ChessMelee.RuntimeRules
                     MoveRange = data.moveRange,
                     MaxCount = data.maxCount,
                     IsBasic = data.id == 1 || data.id == 2,
-                    IsKing = data.id == 3 || data.id == 10
+                    IsKing = data.id == FactionMapping.BlueKingDefinitionId || data.id == FactionMapping.RedKingDefinitionId
                 };
                 configuration.PieceDefinitions.Add(data.id, definition);
             }
