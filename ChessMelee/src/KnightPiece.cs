@@ -136,7 +136,7 @@ public class KnightPiece : BasePiece
                 int nb = GameMgr.Instance.GetBoardAt(nr, nc);
                 if (nb == -1) break;
 
-                bool lineLimitRow = nr >= minR && nr <= maxR && nc >= minC && nc <= maxC;
+                bool inKingZone = nr >= minR && nr <= maxR && nc >= minC && nc <= maxC;
                 bool isKingBoundary = nr == kingPos.x || nc == kingPos.y;
 
                 if (nb == 0)
@@ -145,7 +145,7 @@ public class KnightPiece : BasePiece
                     res.Add(new Vector2Int(nr, nc));
                     // The stopping square is included, so the ray ends inside the zone or on the
                     // king's line.
-                    if (lineLimitRow || isKingBoundary)
+                    if (inKingZone || isKingBoundary)
                         break; // 进入 3×3 或到达帅行/列，停止
                     continue;
                 }
