@@ -127,7 +127,7 @@ namespace ChessMelee.RuntimeRules
                     true);
                 if (projectionDifferences.Count > 0)
                 {
-                    throw new InvalidOperationException("Core/Unity projection mismatch: " + string.Join(" | ", new System.Collections.Generic.List<string>(projectionDifferences).ToArray()));
+                    throw new InvalidOperationException("Core/Unity projection mismatch: " + string.Join(" | ", projectionDifferences.ToArray()));
                 }
 
                 // The hash lets two runs be compared by their result files.
