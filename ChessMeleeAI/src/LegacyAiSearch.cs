@@ -80,8 +80,8 @@ namespace ChessMelee.AI
                 int bestScore = int.MinValue;
                 // The window is symmetric, one above int.MinValue, so negating a bound can never
                 // overflow.
-                int alpha = -2147483647;
-                int beta = 2147483647;
+                int alpha = -int.MaxValue;
+                int beta = int.MaxValue;
 
                 for (int i = 0; i < rootCandidates.Count; i++)
                 {
