@@ -54,13 +54,13 @@ namespace ChessMelee.AI
                 Add(ref hash, state.SpecialSupplyRemaining[definitionId]);
             }
 
-            // Row-major scan. An empty cell still adds a value, so every piece stays tied to its
+            // Column-major scan. An empty cell still adds a value, so every piece stays tied to its
             // cell.
-            for (var y = 0; y < state.BoardSize; y++)
+            for (var column = 0; column < state.BoardSize; column++)
             {
-                for (var x = 0; x < state.BoardSize; x++)
+                for (var row = 0; row < state.BoardSize; row++)
                 {
-                    var piece = state.GetPieceAt(new CellPosition(x, y));
+                    var piece = state.GetPieceAt(new CellPosition(row, column));
                     if (piece == null)
                     {
                         Add(ref hash, 0);
