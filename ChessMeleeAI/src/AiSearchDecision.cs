@@ -17,7 +17,7 @@ namespace ChessMelee.AI
     }
 
     /// <summary>
-    /// Why the search stopped. This strategy only reports Completed, HardDeadline or NoLegalAction.
+    /// Why the search stopped. LegacyAiSearch only reports Completed, HardDeadline or NoLegalAction.
     /// </summary>
     public enum AiSearchStopReason
     {
